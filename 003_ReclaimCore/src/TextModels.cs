@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+
+namespace Reclaim.Core;
+
+public sealed record TextThread(
+    long Id,
+    IReadOnlyList<string> Addresses,
+    IReadOnlyList<string> Names,
+    int SmsCount,
+    int MmsCount,
+    long Bytes,
+    DateTimeOffset LastDate,
+    string Snippet)
+{
+    /// <summary>
+    /// Each address shows its name at the same index when that name is not blank, else the raw
+    /// address; empty entries are dropped. Past three, the rest collapse to a count, so five parts
+    /// give "A, B, C +2"; none at all gives "Unknown sender".
+    /// </summary>
+    public string Title => Addresses.Select((a, i) => i < Names.Count && !string.IsNullOrWhiteSpace(Names[i]) ? Names[i] : a)
+        .Where(p => p.Length > 0).ToArray() is { Length: > 0 } parts
+        ? parts.Length > 3 ? string.Join(", ", parts.Take(3)) + $" +{parts.Length - 3}" : string.Join(", ", parts)
+        : "Unknown sender";
+
+    /// <summary>
+    /// Sum of the SMS and MMS counts as parsed; the two are not checked for overlap.
+    /// </summary>
+    public int MessageCount => SmsCount + MmsCount;
+    public string SizeLabel => FileTypes.FormatSize(Bytes);
+    public string Detail => $"{MessageCount:N0} messages · {MmsCount:N0} picture/group · last {LastDate.LocalDateTime:MMM d, yyyy}";
+}
+
+public sealed class TextMessage : INotifyPropertyChanged
+{
+    public required string Kind { get; init; }
+    public required long Id { get; init; }
+    public required long ThreadId { get; init; }
+    public string Address { get; init; } = "";
+    public string Box { get; init; } = "other";
+    public DateTimeOffset Date { get; init; }
+    public string Body { get; init; } = "";
+    public long Bytes { get; init; }
+    public IReadOnlyList<TextPart> Parts { get; init; } = Array.Empty<TextPart>();
+    public bool IsSent => Box == "sent";
+    public string Meta => $"{(IsSent ? "You" : Address)} · {DateLabel} · {SizeLabel}";
+    /// <summary>
+    /// Parts that are neither image nor video, such as text or contact parts, do not count as
+    /// media.
+    /// </summary>
+    public bool HasMedia => Parts.Any(p => p.IsImage || p.IsVideo);
+    public string SizeLabel => FileTypes.FormatSize(Bytes);
+    public string DateLabel => Date.LocalDateTime.ToString("MMM d, yyyy h:mm tt", System.Globalization.CultureInfo.CurrentCulture);
+    /// <summary>
+    /// Falls back from body text to a list of part labels, then to "(empty)" when both are missing.
+    /// </summary>
+    public string Summary => Body.Length > 0 ? Body
+        : Parts.Count > 0 ? string.Join(", ", Parts.Select(p => p.IsImage ? "Photo" : p.IsVideo ? "Video" : p.Name))
+        : "(empty)";
+    /// <summary>
+    /// Kind keeps SMS and MMS ids apart, since the same number may appear in both, so "sms:5" and
+    /// "mms:5" stay distinct keys.
+    /// </summary>
+    public string Key => $"{Kind}:{Id}";
+
+    private bool selected;
+    public bool IsSelected
+    {
+        get => selected;
+        set
+        {
+            // Raises the event only on a real change, so setting the same value twice notifies
+            // nobody.
+            if (selected == value) return;
+            selected = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+        }
+    }
+    public event PropertyChangedEventHandler? PropertyChanged;
+}
+
+public sealed record HelperStatus(int Version, bool IsDefaultSms, bool CanReadSms, bool CanReadContacts,
+    int ReceivedDuringCleanup, int MissedPictureMessages);
+
+public sealed record TextPartData(byte[] Bytes, string Sha256);
+
+public sealed record DeleteOutcome(IReadOnlyList<string> Deleted, IReadOnlyList<KeyValuePair<string, string>> Failed);
