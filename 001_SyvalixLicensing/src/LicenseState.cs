@@ -1,18 +1,21 @@
-namespace Syvalix.Licensing
+namespace Syvalix.Licensing;
+
+/// <summary>
+/// Overall state of the licence as far as this app can tell.
+/// Only Active lets the app run; every other state carries a message meant for the user.
+/// </summary>
+public enum LicenseState
 {
-    /// <summary>Overall state of the licence as far as this app can tell.</summary>
-    public enum LicenseState
-    {
-        /// <summary>No licence file found.</summary>
-        NotLicensed,
-
-        /// <summary>Valid licence.</summary>
-        Active,
-
-        /// <summary>Licence exists but can no longer be trusted until it is reapproved online.</summary>
-        NeedsReapproval,
-
-        /// <summary>Licence revoked/refunded/superseded.</summary>
-        Revoked,
-    }
+    /// <summary>No license file on this machine yet — ask for a key.</summary>
+    Unlicensed,
+    /// <summary>Good license. App runs.</summary>
+    Active,
+    /// <summary>Signed but past its expiry.</summary>
+    Expired,
+    /// <summary>Server says the license is no longer active.</summary>
+    Revoked,
+    /// <summary>License exists but is tied to a different computer.</summary>
+    WrongMachine,
+    /// <summary>File won't verify against the embedded public key — tampered or wrong product.</summary>
+    Invalid,
 }

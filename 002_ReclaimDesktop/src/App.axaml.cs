@@ -5,6 +5,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Reclaim.Desktop.Views;
 
 namespace Reclaim.Desktop
 {

@@ -95,8 +95,8 @@ namespace Reclaim.Desktop
                     Margin = new Thickness(0, 0, 0, 10) });
             // Only these four states show the status message in the failure brush; any other
             // inactive state shows the form without it.
-            if (status.State == LicenseState.NotFound || status.State == LicenseState.Invalid
-                || status.State == LicenseState.WrongMachine || status.State == LicenseState.Error)
+            if (status.State == LicenseState.Unlicensed || status.State == LicenseState.Invalid
+                || status.State == LicenseState.WrongMachine || status.State == LicenseState.Revoked)
                 body.Children.Add(new TextBlock { Text = status.Message, Foreground = Ui.Brush("#B42318"),
                     TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
 
@@ -125,7 +125,7 @@ namespace Reclaim.Desktop
                 {
                     // A null key is sent as an empty string, together with this computer's name
                     // and the app version.
-                    await client.ActivateAsync(key.Text ?? "", Environment.MachineName, MainWindow.AppVersion);
+                    await client.ActivateAsync(key.Text ?? "", Environment.MachineName, MainWindow.AppVersion, CancellationToken.None);
                     // On success the status is now active, so Render swaps in the licensed view
                     // before the thank-you text is set.
                     Render();
@@ -184,7 +184,7 @@ namespace Reclaim.Desktop
             {
                 try
                 {
-                    await client.DeactivateAsync();
+                    await client.DeactivateAsync(CancellationToken.None);
                     // After deactivation Render shows the activation form, and the confirmation
                     // goes into the message line it just reset.
                     Render();
