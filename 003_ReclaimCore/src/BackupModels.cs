@@ -72,3 +72,22 @@ public sealed record BackupOptions(
     BackupParts Parts,
     BackupFileScope Scope = BackupFileScope.PhotosAndVideos,
     bool SortPhotosByDate = false);
+
+/// <summary>The parts a backup or restore covers.</summary>
+[Flags]
+public enum BackupParts { None = 0, Contacts = 1, CallHistory = 2, Calendar = 4, Texts = 8, Files = 16 }
+
+/// <summary>Which phone files a backup copies.</summary>
+public enum BackupFileScope { PhotosAndVideos, AllPhoneStorage }
+
+/// <summary>An iPhone backup folder as its Info.plist and Manifest describe it.</summary>
+public sealed record IPhoneBackupInfo(string Folder, string DeviceName, string ProductType, string ProductVersion,
+    DateTimeOffset? LastBackup, bool Encrypted)
+{
+    public string IosVersion => ProductVersion;
+    public string Label => $"{DeviceName} · {(LastBackup is { } d ? d.LocalDateTime.ToString("MMM d, yyyy") : "unknown date")}{(Encrypted ? " · encrypted" : "")}";
+}
+
+/// <summary>What one iPhone backup export wrote.</summary>
+public sealed record IPhoneBackupExport(string Folder, int Photos, int Conversations, int Messages, int Contacts,
+    int Calls, IReadOnlyList<string> Warnings);

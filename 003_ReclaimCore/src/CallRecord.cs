@@ -25,3 +25,9 @@ public sealed record CallRecord(long Id, string Number, string Name, System.Date
     /// </summary>
     public string DateLabel => Date.LocalDateTime.ToString("MMM d, yyyy h:mm tt", System.Globalization.CultureInfo.CurrentCulture);
 }
+
+/// <summary>
+/// The kind of call. The members after Other follow Android's call log codes 1 to 6, and calls.json
+/// stores them by name.
+/// </summary>
+public enum CallType { Other, Incoming, Outgoing, Missed, Voicemail, Rejected, Blocked }

@@ -83,3 +83,11 @@ public static class ContactDuplicates
         return name.Length >= 3 ? name : "";   // ignore very short / empty names to avoid false matches
     }
 }
+
+/// <summary>Contacts that look like one person, and the criteria that matched.</summary>
+public sealed record ContactDuplicateGroup(IReadOnlyList<PhoneContact> Contacts, string Reason)
+{
+    /// <summary>The name of the most complete contact.</summary>
+    public string Title => Contacts.OrderByDescending(c => c.Completeness).First().DisplayName;
+    public string Detail => $"{Contacts.Count} contacts · same {Reason}";
+}

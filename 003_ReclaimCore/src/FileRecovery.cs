@@ -20,3 +20,9 @@ public sealed record ExportReport(
 /// </summary>
 public sealed record DeletedCheckResult(
     int AccessibleFilesChecked, ScanResult Candidates, DateTimeOffset CheckedUtc);
+
+/// <summary>Progress of a scan: files found so far and the path reached.</summary>
+public sealed record ScanProgress(int Count, string Path);
+
+/// <summary>The files a scan found and the paths it could not read.</summary>
+public sealed record ScanResult(IReadOnlyList<RecoverableFile> Files, IReadOnlyList<string> Warnings);

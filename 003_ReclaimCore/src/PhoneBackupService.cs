@@ -64,7 +64,7 @@ public sealed class PhoneBackupService(AdbService adb)
     {
         // All three must hold: the option is on, the kind is image or video, and the modified time
         // is known; anything else falls through to the Files tree.
-        if (sortByDate && file.Kind is FileKind.Image or FileKind.Video &&
+        if (sortByDate && file.Kind is FileKind.Photo or FileKind.Video &&
             file.Modified is { } d)
         {
             // Uses local time, so the year and month folder follows this computer's time zone, and
@@ -97,7 +97,7 @@ public sealed class PhoneBackupService(AdbService adb)
             file.Name == ".nomedia") return false;
         // Everything keeps any kind that passed the exclusions above; any other scope keeps only
         // images and videos.
-        return scope == BackupFileScope.Everything || file.Kind is FileKind.Image or FileKind.Video;
+        return scope == BackupFileScope.AllPhoneStorage || file.Kind is FileKind.Photo or FileKind.Video;
     }
 
     public static BackupIndex LoadIndex(string folder)
@@ -175,7 +175,7 @@ public sealed class PhoneBackupService(AdbService adb)
                     await File.WriteAllTextAsync(Path.Combine(cdir, "contacts.csv"), PhoneDataExport.ContactsCsv(people), ct).ConfigureAwait(false);
                     contactCount = people.Count;
                 }
-                if (options.Parts.HasFlag(BackupParts.Calls))
+                if (options.Parts.HasFlag(BackupParts.CallHistory))
                 {
                     progress?.Report(new ExportProgress(0, 1, "Call history"));
                     var fresh = await data.CallsAsync(ct).ConfigureAwait(false);
@@ -216,7 +216,7 @@ public sealed class PhoneBackupService(AdbService adb)
             }
         }
         else if (options.Parts.HasFlag(BackupParts.Contacts) ||
-                 options.Parts.HasFlag(BackupParts.Calls) ||
+                 options.Parts.HasFlag(BackupParts.CallHistory) ||
                  options.Parts.HasFlag(BackupParts.Calendar))
             warnings.Add("Contacts, calls and calendar need the phone helper. Connect it and back up again to include them.");
 

@@ -39,7 +39,7 @@ public sealed class PhoneRestoreService(AdbService adb)
 
         // Only a note is added here; each helper block below also checks for null, so those parts
         // are skipped and the file phase still runs.
-        if (helper is null && (options.Parts & (BackupParts.Contacts | BackupParts.Calls | BackupParts.Texts)) != 0)
+        if (helper is null && (options.Parts & (BackupParts.Contacts | BackupParts.CallHistory | BackupParts.Texts)) != 0)
             notes.Add("Contacts, calls and texts need the phone helper; only files were restored.");
 
         if (helper is not null && options.Parts.HasFlag(BackupParts.Contacts)
@@ -50,7 +50,7 @@ public sealed class PhoneRestoreService(AdbService adb)
             contacts = await helper.InsertContactsAsync(VCard.Read(vcf), ct).ConfigureAwait(false);
         }
 
-        if (helper is not null && options.Parts.HasFlag(BackupParts.Calls)
+        if (helper is not null && options.Parts.HasFlag(BackupParts.CallHistory)
             && File.Exists(Path.Combine(backupFolder, "Calls", "calls.json")))
         {
             progress?.Report(new(0, 1, "Call history"));

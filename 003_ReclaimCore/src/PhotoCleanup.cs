@@ -15,6 +15,8 @@ using System.Security.Cryptography;
 
 namespace Reclaim.Core;
 
+public enum PhotoGroupKind { Exact, Similar }
+
 public sealed class PhotoGroup
 {
     public required PhotoGroupKind Kind { get; init; }

@@ -6,5 +6,5 @@ public enum SourceKind
     /// <summary>A local folder (streaming FolderScanner).</summary>
     Folder,
     /// <summary>An Android device over ADB (AndroidScanner).</summary>
-    Android,
+    Device,
 }

@@ -37,7 +37,9 @@ public sealed record PhoneSpaceScan(
     IReadOnlyList<string> Warnings,
     DateTimeOffset CheckedUtc)
 {
-    /// <summary>What the files are made of, largest group first.</summary>
+    /// <summary>What the files are made of, largest group first. Sizes are relative to the largest
+    /// group, so the largest shows 100; for groups of 300 and 150 bytes the second shows 50. A null
+    /// file size counts as 0, and each group's label comes from its first file.</summary>
     public IReadOnlyList<SpaceGroup> Groups
     {
         get
@@ -60,5 +62,6 @@ public sealed record PhoneSpaceScan(
     }
 }
 
-/// <summary>One file copied off a device.</summary>
+/// <summary>One file copied off a device. SavedAs is relative to the session folder and is null when
+/// the file was not copied.</summary>
 public sealed record MoveEntry(string Source, string? SavedAs, string Status, long? Bytes, string? Sha256, bool DeletedFromPhone, string? Error);

@@ -1,3 +1,13 @@
+/*
+ * Turns the helper's JSON into conversation and message records, then exports chosen conversations
+ * into a fresh session folder under the destination. For each conversation, ExportAsync takes the
+ * supplied messages or fetches them through the helper, then filters them by the print options'
+ * dates. It then downloads and checks each attachment before writing the HTML page, the optional
+ * PDF and the JSON copy, all pointing at the saved files through the part-id-to-path map. Counters
+ * and warnings build up across conversations and end in a texts-report.json and the returned
+ * report. Cancellation stops the loops, but the current conversation's page and JSON are still
+ * written.
+ */
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -5,38 +15,51 @@ using System.Text.Json;
 
 namespace Reclaim.Core;
 
-/// <summary>
-/// Summary of one export run. Folder is the dated session folder, and the counts cover only
-/// conversations whose files were written.
-/// </summary>
+/// <summary>The outcome of a text export.</summary>
 public sealed record TextExportReport(string Folder, int Conversations, int Messages,
     int Attachments, long AttachmentBytes, bool Cancelled, IReadOnlyList<string> Warnings);
 
 /// <summary>
-/// Writes each chosen conversation to its own folder inside a new session folder. Attachments are
-/// kept only when they match the checksum reported by the phone.
+/// Writes conversations, attachments, and a static page. Nothing is sent or
+/// changed on the phone.
 /// </summary>
 public sealed class TextExportService
 {
+    /// <summary>
+    /// One shared indented setting for both the per-conversation JSON and the session report.
+    /// </summary>
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
-    public async Task<TextExportReport> ExportAsync(
-        ITextsHelper helper, IReadOnlyList<TextThread> threads,
+    /// <summary>
+    /// Export the chosen conversations and each one's attachments. Loads each
+    /// conversation's messages unless they are supplied.
+    /// </summary>
+    public async Task<TextExportReport> ExportAsync(ITextsHelper helper,
+        IReadOnlyList<TextThread> threads,
         IReadOnlyDictionary<long, IReadOnlyList<TextMessage>> messagesByThread,
-        string destination, IProgress<ExportProgress>? progress, CancellationToken ct)
+        string destination, IProgress<ExportProgress>? progress, CancellationToken ct,
+        PrintOptions? print = null,
+        bool pdf = false,
+        FfmpegTool? ffmpeg = null)
     {
+        print ??= new PrintOptions(null, null, true, "", "Me");
+        // Embed a system font in every PDF so it shows every character
+        // instead of a basic font that drops anything outside printable
+        // Western text.
+        Reclaim.Core.TrueTypeFont? font = pdf ? Reclaim.Core.TrueTypeFont.FindSystemFont() : null;
+
+        // Checked before any folder is created, so an empty choice leaves nothing on disk.
         if (threads.Count == 0)
             throw new ArgumentException("Choose at least one conversation.");
-        // The path is made absolute before the link check, so RejectLinks and CreateDirectory see
-        // the same path.
         destination = Path.GetFullPath(destination);
         RecoveryService.RejectLinks(destination);
         Directory.CreateDirectory(destination);
-        // The timestamp plus eight hex characters of a new Guid keep two exports started in the
-        // same second from sharing a folder.
+        // The local time stamp plus the first 8 hex digits of a new GUID keep two exports started
+        // in the same second from sharing a folder.
         var session = Path.Combine(destination,
             $"Texts-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
         Directory.CreateDirectory(session);
+
         var warnings = new List<string>();
         int conversations = 0, messageCount = 0, attachmentCount = 0, done = 0;
         long attachmentBytes = 0;
@@ -46,110 +69,161 @@ public sealed class TextExportService
         foreach (var thread in threads)
         {
             if (ct.IsCancellationRequested) { cancelled = true; break; }
-            // Messages already loaded by the caller are reused. Only threads missing from the
-            // dictionary are fetched from the phone.
-            var messages = messagesByThread.TryGetValue(thread.Id, out var cached)
-                ? cached : await helper.MessagesAsync(thread.Id, ct).ConfigureAwait(false);
-            // The thread id is appended because sanitized titles can collide. For example, two
-            // contacts whose titles both sanitize to "Mom" give "Mom-12" and "Mom-40".
+            IReadOnlyList<TextMessage> messages;
+            // Messages supplied by the caller are used as given; any conversation missing from the
+            // map is loaded from the helper.
+            if (!messagesByThread.TryGetValue(thread.Id, out messages!))
+                messages = await helper.MessagesAsync(thread.Id, ct).ConfigureAwait(false);
+            // Only messages accepted by print.Includes for their date go on to the attachments,
+            // page, PDF, JSON and counts.
+            messages = messages.Where(m => print.Includes(m.Date)).ToArray();
+
+            // Attachments are written as they download, so the pages and the
+            // PDF below can embed the pictures, sound, and video themselves.
+            var saved = new Dictionary<long, string>();
+            // The thread id is appended to the cleaned title, so two conversations with the same
+            // title get separate folders.
             var folderName = RecoveryService.SafeRelativePath(
                 $"{Sanitize(thread.Title)}-{thread.Id}");
             var threadDir = Path.Combine(session, folderName);
             var mediaDir = Path.Combine(threadDir, "attachments");
             Directory.CreateDirectory(threadDir);
-
             foreach (var message in messages)
             {
                 foreach (var part in message.Parts)
                 {
+                    // This break leaves only the parts loop; the check after it leaves the
+                    // messages loop, and the one at the end of the conversation leaves the threads
+                    // loop.
                     if (ct.IsCancellationRequested) { cancelled = true; break; }
-                    // Parts that are neither image nor video and report zero bytes are skipped
-                    // without a request to the phone.
-                    if (!(part.IsImage || part.IsVideo) && part.Bytes == 0) continue;
+                    // A part is skipped only when it is neither image nor video and reports zero
+                    // bytes; images and videos are always requested, even at zero bytes.
+                    if (!part.IsImage && !part.IsVideo && part.Bytes == 0) continue;
                     try
                     {
                         var data = await helper.PartAsync(part.Id, ct).ConfigureAwait(false);
-                        using var sha = SHA256.Create();
-                        var hash = Convert.ToHexString(sha.ComputeHash(data.Bytes));
-                        // An empty checksum from the phone means nothing to compare against, so
-                        // the bytes are kept unchecked.
-                        if (!string.IsNullOrEmpty(data.Sha256)
-                            && !hash.Equals(data.Sha256, StringComparison.OrdinalIgnoreCase))
+                        var actual = SHA256.Create();
+                        try
                         {
-                            warnings.Add("Attachment " + part.Name
-                                + " did not match the phone and was skipped.");
-                            continue;
+                            // The hash is compared only when the phone sent one; with an empty or
+                            // missing checksum the data is saved unchecked. On a mismatch,
+                            // continue skips the save, and the finally block still disposes the
+                            // hasher.
+                            if (!string.IsNullOrEmpty(data.Sha256) &&
+                                !Convert.ToHexString(actual.ComputeHash(data.Bytes))
+                                    .Equals(data.Sha256, StringComparison.OrdinalIgnoreCase))
+                            {
+                                warnings.Add("Attachment " + part.Name + " did not match the phone and was skipped.");
+                                continue;
+                            }
                         }
-                        // The attachments folder is created only when there is something to store,
-                        // so text-only threads get no empty folder.
+                        finally
+                        {
+                            actual.Dispose();
+                        }
                         Directory.CreateDirectory(mediaDir);
-                        // attachmentCount is a running total across the whole session, so counters
-                        // keep rising across threads and never restart at zero.
-                        var name = AttachmentName(part, message, attachmentCount);
-                        var stored = Path.Combine(mediaDir,
-                            RecoveryService.SafeRelativePath(name));
-                        // Two parts with the same timestamp and extension within one message would
-                        // otherwise overwrite each other.
-                        stored = UniquePath(stored);
-                        await File.WriteAllBytesAsync(stored, data.Bytes, ct).ConfigureAwait(false);
+                        // The name comes from the message time and the running attachment count.
+                        // UniquePath still guards against an existing file, and the name is passed
+                        // through SafeRelativePath first.
+                        var file = UniquePath(Path.Combine(mediaDir,
+                            RecoveryService.SafeRelativePath(AttachmentName(part, message, attachmentCount))));
+                        await File.WriteAllBytesAsync(file, data.Bytes, ct).ConfigureAwait(false);
+                        // Failing to set the time only keeps the write time of now; the attachment
+                        // still counts as saved.
+                        try { File.SetLastWriteTime(file, message.Date.LocalDateTime); }
+                        catch (IOException) { /* timestamp is cosmetic */ }
+                        // Only parts recorded here get a path in the page, PDF and JSON; failed or
+                        // skipped parts appear there without a file.
+                        saved[part.Id] = file;
                         attachmentCount++;
                         attachmentBytes += data.Bytes.Length;
                     }
-                    catch (Exception error) when (error is IOException or TimeoutException)
+                    catch (Exception ex) when (ex is IOException or TimeoutException)
                     {
-                        warnings.Add("Attachment " + part.Name + " could not be saved: " + error.Message);
+                        warnings.Add("Attachment " + part.Name + " could not be saved: " + ex.Message);
                     }
                 }
                 if (cancelled) break;
             }
 
-            // This write takes CancellationToken.None, so a thread whose attachments were
-            // interrupted still gets its html and json files before the loop stops.
+            // Written even after cancellation, so a partly exported conversation still has its
+            // page.
             await File.WriteAllTextAsync(Path.Combine(threadDir, "conversation.html"),
-                RenderHtml(thread, messages), CancellationToken.None).ConfigureAwait(false);
+                ConversationPrinter.RenderHtml(thread, messages, saved, threadDir, print), CancellationToken.None).ConfigureAwait(false);
+            // The PDF comes from the same choices as the page: its own theme,
+            // dates, font size, and media. Pictures, sound, and video play or
+            // show on the printed pages the same as in the page.
+            if (pdf && !cancelled)
+            {
+                try
+                {
+                    await ConversationPrinter.WritePdfAsync(
+                        Path.Combine(threadDir, "conversation.pdf"),
+                        thread, messages, saved, print, ffmpeg, font, ct).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    warnings.Add("The PDF could not be written: " + ex.Message);
+                }
+                // This warning is added once for each conversation that reaches this step, not
+                // once per export.
+                if (font is null)
+                    warnings.Add("No embeddable system font was found, so the PDF uses a basic font that shows only Western letters. The HTML copy has every character.");
+            }
             await File.WriteAllTextAsync(Path.Combine(threadDir, "conversation.json"),
                 JsonSerializer.Serialize(new
                 {
-                    threadId = thread.Id,
-                    title = thread.Title,
-                    participants = thread.Addresses,
-                    messages = messages.Select(ToJson)
+                    thread.Id,
+                    thread.Title,
+                    thread.Addresses,
+                    thread.Names,
+                    messages = messages.Select(m => ToJson(m, saved, threadDir))
                 }, Indented), CancellationToken.None).ConfigureAwait(false);
-            // The counts advance only after both files are written. A thread that stopped
-            // mid-attachment still counts, with all its messages.
+
             conversations++;
             messageCount += messages.Count;
-            index.Add(new { threadId = thread.Id, title = thread.Title,
-                messages = messages.Count, folder = folderName });
+            // The index entry records the folder name relative to the session, matching the folder
+            // created above.
+            index.Add(new { thread.Id, thread.Title, messages.Count, folder = folderName });
             progress?.Report(new ExportProgress(++done, threads.Count, thread.Title));
             if (cancelled) break;
         }
 
-        // The report is written even after cancellation, so a partial session still records what
-        // it holds.
+        // Passing CancellationToken.None lets the report be written even when the export was
+        // cancelled.
         await File.WriteAllTextAsync(Path.Combine(session, "texts-report.json"),
             JsonSerializer.Serialize(new
             {
-                application = "Syvalix Phone Reclaim",
+                source = "Syvalix Phone Reclaim",
                 exportedUtc = DateTimeOffset.UtcNow,
-                conversations, messages = messageCount, attachments = attachmentCount,
-                index
+                conversations, messages = messageCount,
+                attachments = attachmentCount, index
             }, Indented), CancellationToken.None).ConfigureAwait(false);
+
         return new TextExportReport(session, conversations, messageCount, attachmentCount,
             attachmentBytes, cancelled, warnings);
     }
 
-    private static object ToJson(TextMessage m) => new
+    /// <summary>
+    /// Attachment paths are relative to the conversation folder and use forward slashes; unsaved
+    /// parts get a null path.
+    /// </summary>
+    private static object ToJson(TextMessage m, IReadOnlyDictionary<long, string> saved, string folder) => new
     {
-        m.Kind, m.Id, m.Address, m.Box, date = m.Date.ToString("o"), body = m.Body,
-        bytes = m.Bytes,
-        attachments = m.Parts.Select(p => new { p.Name, p.ContentType, bytes = p.Bytes })
+        m.Kind, m.Id, m.Address, m.Box,
+        date = m.Date.ToString("o"), m.Body, m.Bytes,
+        attachments = m.Parts.Select(p => new
+        {
+            p.Id, p.Name, p.ContentType, p.Bytes,
+            path = saved.TryGetValue(p.Id, out var path)
+                ? Path.GetRelativePath(folder, path).Replace('\\', '/') : null
+        })
     };
 
     /// <summary>
-    /// Example: a message at 14:05:09 local time on the 3rd of March 2024, with counter 7 and no
-    /// extension on the part name, gives "20240303-140509-0007.jpg" for image/jpeg. Unknown types
-    /// get ".bin".
+    /// The part's own extension wins; only when it has none is one picked from the content type.
+    /// For example, a PNG part with no extension and counter 7 gives the message stamp followed by
+    /// "-0007.png", and unknown types get ".bin".
     /// </summary>
     private static string AttachmentName(TextPart part, TextMessage message, int counter)
     {
@@ -158,82 +232,39 @@ public sealed class TextExportService
         if (string.IsNullOrEmpty(extension))
             extension = part.ContentType switch
             {
-                "image/jpeg" => ".jpg",
-                "image/png" => ".png",
-                "image/gif" => ".gif",
-                "video/mp4" => ".mp4",
-                "video/3gpp" => ".3gp",
-                _ => ".bin"
+                "image/jpeg" => ".jpg", "image/png" => ".png", "image/gif" => ".gif",
+                "video/mp4" => ".mp4", "video/3gpp" => ".3gp", _ => ".bin"
             };
         return stamp + extension;
     }
 
     /// <summary>
-    /// Replaces any character other than a letter, digit, space, hyphen or underscore with an
-    /// underscore, trims the result, and cuts it to 60 characters. An empty result becomes
-    /// "conversation".
+    /// Every character other than a letter, digit, space, hyphen or underscore becomes an
+    /// underscore, so "Mom &amp; Dad" gives "Mom _ Dad". The result is trimmed, an empty result
+    /// becomes "conversation", and it is cut to 60 characters.
     /// </summary>
     private static string Sanitize(string value)
     {
         var builder = new StringBuilder();
-        foreach (var c in value)
-            builder.Append(char.IsLetterOrDigit(c) || c is ' ' or '-' or '_' ? c : '_');
-        var result = builder.ToString().Trim();
-        return result.Length is 0 ? "conversation" : result[..Math.Min(result.Length, 60)];
+        foreach (var ch in value)
+            builder.Append(char.IsLetterOrDigit(ch) || ch is ' ' or '-' or '_' ? ch : '_');
+        var cleaned = builder.ToString().Trim();
+        return cleaned.Length == 0 ? "conversation" : cleaned[..Math.Min(60, cleaned.Length)];
     }
 
-    /// <summary>
-    /// Tries "name (2).ext", then "name (3).ext" and so on, always built from the original name so
-    /// suffixes do not pile up.
-    /// </summary>
     private static string UniquePath(string path)
     {
         var original = path;
-        var counter = 2;
+        int n = 2;
+        // Each try is built from the original name, so suffixes never pile up: an existing "a.jpg"
+        // gives "a (2).jpg", then "a (3).jpg".
         while (File.Exists(path))
-            path = Path.Combine(Path.GetDirectoryName(original)!,
-                $"{Path.GetFileNameWithoutExtension(original)} ({counter++}){Path.GetExtension(original)}");
-        return path;
-    }
-
-    /// <summary>
-    /// Every value from the phone passes through Encode, so message text cannot inject markup into
-    /// the page.
-    /// </summary>
-    private static string RenderHtml(TextThread thread, IReadOnlyList<TextMessage> messages)
-    {
-        var html = new StringBuilder();
-        html.Append("<!doctype html><html><head><meta charset=\"utf-8\"><title>")
-            .Append(Encode(thread.Title))
-            .Append("</title><style>")
-            .Append("body{font-family:-apple-system,Segoe UI,Roboto,sans-serif;background:#f3f6f5;")
-            .Append("margin:0;padding:24px;color:#172b36}")
-            .Append(".wrap{max-width:720px;margin:0 auto}h1{font-size:20px}")
-            .Append(".m{max-width:75%;margin:10px 0;padding:10px 14px;border-radius:14px;")
-            .Append("white-space:pre-wrap;word-wrap:break-word}")
-            .Append(".received{background:#fff;border:1px solid #e3eae9}")
-            .Append(".sent{background:#2CB6A3;color:#fff;margin-left:auto}")
-            .Append(".meta{font-size:11px;opacity:.7;margin-top:4px}.att{display:block;margin-top:8px}")
-            .Append(".att img,.att video{max-width:100%;border-radius:10px}</style></head><body>")
-            .Append("<div class=\"wrap\"><h1>").Append(Encode(thread.Title)).Append("</h1>")
-            .Append("<p>").Append(thread.MessageCount)
-            .Append(" messages. Saved by Syvalix Phone Reclaim. Original messages are unchanged ")
-            .Append("until you delete them.</p>");
-        foreach (var message in messages)
         {
-            html.Append("<div class=\"m ").Append(message.IsSent ? "sent" : "received").Append("\">");
-            if (message.Body.Length > 0) html.Append(Encode(message.Body));
-            foreach (var part in message.Parts)
-            {
-                if (part.IsImage) html.Append("<span class=\"att\">[photo: ").Append(Encode(part.Name)).Append("]</span>");
-                else if (part.IsVideo) html.Append("<span class=\"att\">[video: ").Append(Encode(part.Name)).Append("]</span>");
-                else html.Append("<span class=\"att\">[").Append(Encode(part.Name)).Append("]</span>");
-            }
-            html.Append("<div class=\"meta\">").Append(message.IsSent ? "You" : Encode(message.Address))
-                .Append(" · ").Append(Encode(message.DateLabel)).Append("</div></div>");
+            var dir = Path.GetDirectoryName(original)!;
+            path = Path.Combine(dir,
+                $"{Path.GetFileNameWithoutExtension(original)} ({n++}){Path.GetExtension(original)}");
         }
-        html.Append("</div></body></html>");
-        return html.ToString();
+        return path;
     }
 
     private static string Encode(string value) => WebUtility.HtmlEncode(value);

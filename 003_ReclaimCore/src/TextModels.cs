@@ -1,3 +1,9 @@
+/*
+ * Defines data shapes for text conversations: threads summarised for a list, single messages with
+ * their attachment parts, the helper's reported status, and an attachment's bytes with a SHA-256
+ * hash. Messages can be selected in a bound view and build their display labels from their own
+ * fields.
+ */
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -44,6 +50,10 @@ public sealed class TextMessage : INotifyPropertyChanged
     public string Body { get; init; } = "";
     public long Bytes { get; init; }
     public IReadOnlyList<TextPart> Parts { get; init; } = Array.Empty<TextPart>();
+    /// <summary>
+    /// Only a Box of exactly "sent" counts as sent. Any other value, including the default, makes
+    /// Meta show the Address.
+    /// </summary>
     public bool IsSent => Box == "sent";
     public string Meta => $"{(IsSent ? "You" : Address)} · {DateLabel} · {SizeLabel}";
     /// <summary>
@@ -86,4 +96,15 @@ public sealed record HelperStatus(int Version, bool IsDefaultSms, bool CanReadSm
 
 public sealed record TextPartData(byte[] Bytes, string Sha256);
 
+/// <summary>The files that were deleted and those that could not be, each with a message.</summary>
 public sealed record DeleteOutcome(IReadOnlyList<string> Deleted, IReadOnlyList<KeyValuePair<string, string>> Failed);
+
+/// <summary>
+/// What a printed or exported conversation shows: messages from <see cref="From"/> up to but not
+/// including <see cref="To"/> (null = open), with or without pictures.
+/// </summary>
+public sealed record PrintOptions(DateTimeOffset? From, DateTimeOffset? To, bool IncludePictures, string PhoneName,
+    string OwnerLabel)
+{
+    public bool Includes(DateTimeOffset date) => (From is null || date >= From) && (To is null || date < To);
+}

@@ -26,7 +26,7 @@ public sealed class TrueTypeFont
     public int UnitsPerEm { get; }
     public int Ascent { get; }
     public int Descent { get; }
-    public (int Left, int Bottom, int Right, int Top) BBox { get; }
+    public (int xMin, int yMin, int xMax, int yMax) BBox { get; }
     public string Name { get; }
 
     /// <summary>

@@ -9,35 +9,6 @@ using System.Text.Json;
 
 namespace Reclaim.Core;
 
-public sealed record PhoneSpaceScan(StorageSpace Storage, IReadOnlyList<RecoverableFile> Files,
-    IReadOnlyList<PhoneAppUsage> Apps, IReadOnlyList<string> Warnings, DateTimeOffset CheckedUtc)
-{
-    /// <summary>
-    /// Sizes are relative to the largest group, so the largest shows 100; for groups of 300 and 150
-    /// bytes the second shows 50. A null file size counts as 0, and each group's label comes from
-    /// its first file.
-    /// </summary>
-    public IReadOnlyList<SpaceGroup> Groups
-    {
-        get
-        {
-            // Starting at 1 and flooring at 1 keeps the division defined when there are no files
-            // or every group totals 0 bytes.
-            long max = 1;
-            var rows = Files.GroupBy(f => f.Origin.Key)
-                .Select(g => (g.Key, Label: g.First().Origin.Label, Count: g.Count(), Bytes: g.Sum(f => f.Size ?? 0))).ToList();
-            if (rows.Count > 0) max = Math.Max(1, rows.Max(g => g.Bytes));
-            return rows.OrderByDescending(g => g.Bytes)
-                .Select(g => new SpaceGroup(g.Key, g.Label, g.Count, g.Bytes, g.Bytes * 100.0 / max)).ToArray();
-        }
-    }
-}
-
-/// <summary>
-/// SavedAs is relative to the session folder and is null when the file was not copied.
-/// </summary>
-public sealed record MoveEntry(string Source, string? SavedAs, string Status, long? Bytes, string? Sha256, bool DeletedFromPhone, string? Error);
-
 public sealed record MoveReport(string Folder, bool DeleteRequested, int Selected, bool Cancelled,
     bool StoppedForSpace, IReadOnlyList<MoveEntry> Entries)
 {

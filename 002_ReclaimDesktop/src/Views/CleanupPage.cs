@@ -706,7 +706,7 @@ internal sealed class CleanupPage : UserControl
             var files = space.Files
                 .Where(PhoneShrinkService.CanShrink)
                 .Where(f => (f.Kind == FileKind.Video && f.Size >= 20 * 1024 * 1024) ||
-                            (f.Kind == FileKind.Image && f.Size >= 3 * 1024 * 1024))
+                            (f.Kind == FileKind.Photo && f.Size >= 3 * 1024 * 1024))
                 .OrderByDescending(f => f.Size)
                 .Take(2000)
                 .ToArray();

@@ -246,7 +246,7 @@ internal sealed class DeletedPage : UserControl
         var phone = device;
         await main.RunAsync(async ct =>
         {
-            var source = new RecoverySource(SourceKind.AndroidDevice, phone.Serial, phone.Model);
+            var source = new RecoverySource(SourceKind.Device, phone.Serial, phone.Model);
             var progress = new Progress<ExportProgress>(p =>
             {
                 // If Total is 0 this divides a double by zero and reports NaN or infinity.

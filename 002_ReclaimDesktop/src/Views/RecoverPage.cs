@@ -235,7 +235,7 @@ sealed class RecoverPage : UserControl
         // below instead.
         FileKind? kind = (type.SelectedItem as string) switch
         {
-            "Documents" => FileKind.Document, "Images" => FileKind.Image, "Videos" => FileKind.Video,
+            "Documents" => FileKind.Document, "Images" => FileKind.Photo, "Videos" => FileKind.Video,
             "Audio" => FileKind.Audio, "Other" => FileKind.Other, _ => null
         };
         var ext = extension.SelectedItem as string;
