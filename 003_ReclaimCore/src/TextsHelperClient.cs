@@ -21,7 +21,7 @@ namespace Reclaim.Core;
 ///
 /// The flow is linear: install, grant, start the helper's foreground service, open an
 /// abstract unix socket forward, speak newline-delimited JSON. Each request opens its own
-/// connection.</summary>
+/// connection. The helper runs with the phone's own Messages permission.</summary>
 public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDataSource, IPhoneRestoreTarget
 {
     public const string Package = "com.renratia.reclaimhelper";
@@ -312,6 +312,8 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
 
         // The helper is installed on every start, and its permissions are granted afterwards.
         await adb.InstallApkAsync(serial, apkPath, ct).ConfigureAwait(false);
+        // Granting does not move default-app roles, so the owner's actual messaging app keeps
+        // the normal write path until Delete enters its short cleanup window.
         foreach (var p in HelperPermissions)
             await adb.GrantPermissionAsync(serial, Package, p, ct).ConfigureAwait(false);
 
@@ -323,6 +325,8 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
         // The returned host port becomes localPort, which OpenAsync connects to.
         var port = await adb.ForwardAbstractSocketAsync(serial, socketName, ct).ConfigureAwait(false);
 
+        // Set here so that DisposeAsync removes the port forward once it exists, even if the hello
+        // loop below then fails.
         var client = new TextsHelperClient(adb, serial, socketName, token, port) { forwarded = true };
 
         // The service needs a moment after the foreground call before the socket accepts.
@@ -349,7 +353,8 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
     /// Enters the brief window in which Reclaim must be the phone's default messaging app
     /// so the helper may delete text messages, reactions and attachment bytes. Call only
     /// after the durable backup has been verified, then restore before returning control
-    /// to the user.
+    /// to the user. Opening it resets the helper's events and promotes the helper; disposing the
+    /// window collects the events and restores the previous owner.
     /// </summary>
     public async Task<DeleteWindow> EnterDeleteWindowAsync(CancellationToken ct)
     {
@@ -357,7 +362,8 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
         // later.
         var previous = await adb.GetDefaultSmsPackageAsync(serial, ct).ConfigureAwait(false);
         // A not-ok reply throws here, before any switch is attempted; the reply's content is not
-        // used.
+        // used. Reset before promoting, so the counts returned when the window closes only cover
+        // this window.
         await SendAsync(new { op = "resetEvents", token }, ct).ConfigureAwait(false);
         // When the helper is already the default, previousSmsPackage stays as it is and disposal
         // has nothing new to restore.
@@ -487,6 +493,10 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
         return TextsParser.ParseMessages(r.GetProperty("messages"));
     }
 
+    /// <summary>
+    /// Pulls one attachment's raw bytes: a JSON header with the length and an optional SHA-256,
+    /// followed by exactly that many bytes, which are checked against the digest.
+    /// </summary>
     public async Task<TextPartData> PartAsync(long partId, CancellationToken ct)
     {
         // The part's bytes follow the header, so it gets its own connection.
@@ -507,10 +517,15 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
         return new TextPartData(data, actual);
     }
 
+    /// <summary>
+    /// Deletes the given messages on the phone. The helper only deletes the ids it is handed,
+    /// so this just forwards the caller's selection.
+    /// </summary>
     public async Task<DeleteOutcome> DeleteAsync(IReadOnlyList<TextMessage> messages, CancellationToken ct)
     {
         // An empty list returns an empty outcome without contacting the phone.
         if (messages.Count == 0) return new DeleteOutcome(Array.Empty<string>(), Array.Empty<KeyValuePair<string, string>>());
+        // Each id is sent with its kind, because ids are only unique within a kind.
         var wire = messages.Select(m => new { kind = m.Kind, id = m.Id }).ToArray();
         var r = await SendAsync(new { op = "delete", token, messages = wire }, ct).ConfigureAwait(false);
 
@@ -583,6 +598,11 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
     /// <summary>One accepted connection. Owns its socket; disposing it closes only that one.</summary>
     sealed class HelperConnection : IDisposable
     {
+        const byte JsonResponseDelimiter = (byte)'\n';
+        /// <summary>
+        /// Caps one JSON line at 64 MiB.
+        /// </summary>
+        const int MaximumJsonResponseBytes = 64 * 1024 * 1024;
         readonly TcpClient client;
         readonly NetworkStream stream;
 
@@ -621,10 +641,10 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
             {
                 var n = await stream.ReadAsync(one, ct).ConfigureAwait(false);
                 if (n == 0) throw new IOException("The phone helper closed the connection.");
-                if (one[0] == (byte)'\n') break;
+                if (one[0] == JsonResponseDelimiter) break;
                 buffer.Add(one[0]);
                 // A control response is tiny; one that is not means the stream is desynced.
-                if (buffer.Count > 64 * 1024 * 1024) throw new IOException("The phone helper sent too much data.");
+                if (buffer.Count > MaximumJsonResponseBytes) throw new IOException("The phone helper sent too much data.");
             }
             // Clone gives an element that no longer depends on the parsed document.
             return JsonDocument.Parse(Encoding.UTF8.GetString(buffer.ToArray())).RootElement.Clone();
