@@ -402,6 +402,18 @@ public static partial class CardRecoveryService
     }
 
     /// <summary>
+    /// A file signature opens at <paramref name="at"/>, the card offset of buf[i]. The 16 bytes
+    /// come from <paramref name="buf"/> while it holds them (n bytes), else from the card.
+    /// </summary>
+    static bool StartsAnotherFile(CardReader r, byte[] buf, int i, int n, long at)
+    {
+        if (i + 16 <= n)
+            return Detect(buf.AsSpan(i, 16)) is not null;
+        Span<byte> head = stackalloc byte[16];
+        return r.Read(at, head) == 16 && Detect(head) is not null;
+    }
+
+    /// <summary>
     /// Measures the file that opens at <paramref name="offset"/>: tail bytes
     /// where the structure is self-terminating, boxes otherwise; null if what
     /// follows the signature is not a valid structure.
