@@ -53,12 +53,12 @@ public sealed record CarvedFile(
     string SavedAs, string Type, string Offset, long Bytes, string Sha256, string Status);
 
 /// <summary>
-/// The outcome of one card scan. RawPhotos, Audio and Documents are counters the carver does not
-/// fill yet.
+/// The outcome of one card scan. RawPhotos and Documents are counters the carver does not fill
+/// yet.
 /// </summary>
 public sealed record CardRecoveryReport(string Folder, string Source, long Scanned, long Total,
     int Photos, int Videos, int SmallImages, int Partial, int Duplicates, bool Cancelled, bool StoppedForSpace,
     IReadOnlyList<CarvedFile> Files, IReadOnlyList<string> Warnings, int RawPhotos = 0, int Audio = 0, int Documents = 0)
 {
-    public int Recovered => Photos + Videos + SmallImages + Partial;
+    public int Recovered => Photos + RawPhotos + Videos + Audio + Documents + SmallImages + Partial;
 }

@@ -128,7 +128,7 @@ public static partial class CardRecoveryService
         var files = new List<CarvedFile>();
         var warnings = new List<string>();
         var claimed = new HashSet<string>(StringComparer.Ordinal);
-        int photos = 0, videos = 0, smallImages = 0, partial = 0, duplicates = 0;
+        int photos = 0, videos = 0, audio = 0, smallImages = 0, partial = 0, duplicates = 0;
         int readErrors = 0;
         bool stopped = false, spaceRanOut = false;
 
@@ -208,12 +208,13 @@ public static partial class CardRecoveryService
 
                 string pool = !hit.Complete ? "Partial"
                     : hit.Kind == FileKind.Video ? "Videos"
+                    : hit.Kind == FileKind.Audio ? "Audio"
                     : hit.Length < SmallImageBytes ? "Small images"
                     : "Photos";
                 // The name carries the card offset as 10 hex digits. For example, a file at byte
                 // 0x1F400 becomes photo-000001F400.jpg, so names stay unique within a pool and
                 // sort in card order.
-                string leaf = $"{(hit.Kind == FileKind.Video ? "video" : "photo")}-{a:X10}{hit.Extension}";
+                string leaf = $"{(hit.Kind == FileKind.Video ? "video" : hit.Kind == FileKind.Audio ? "audio" : "photo")}-{a:X10}{hit.Extension}";
 
                 string saved;
                 string hash;
@@ -256,6 +257,7 @@ public static partial class CardRecoveryService
                 {
                     if (!hit.Complete) partial++;
                     else if (hit.Kind == FileKind.Video) videos++;
+                    else if (hit.Kind == FileKind.Audio) audio++;
                     else if (pool == "Small images") smallImages++;
                     else photos++;
                     files.Add(new CarvedFile(
@@ -291,7 +293,7 @@ public static partial class CardRecoveryService
             warnings.Add($"{readErrors - 20} more unreadable areas were skipped.");
 
         var report = new CardRecoveryReport(session, source.Description, scanned, total,
-            photos, videos, smallImages, partial, duplicates, stopped, spaceRanOut, files, warnings);
+            photos, videos, smallImages, partial, duplicates, stopped, spaceRanOut, files, warnings, Audio: audio);
         if (!dryRun)
         {
             var result = new
