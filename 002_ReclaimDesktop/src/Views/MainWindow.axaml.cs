@@ -29,6 +29,7 @@ public sealed class MainWindow : Window
     /// <summary>Pages in navigation order; AppSettings.LastPage is an index into this list.</summary>
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
+        ("samsung", "Broken Samsung", m => new SamsungPage(m)),
     ];
 
     private readonly Dictionary<string, Control> pages = new();

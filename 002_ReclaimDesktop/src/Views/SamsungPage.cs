@@ -5,7 +5,7 @@ using Reclaim.Core;
 using System;
 using System.Collections.ObjectModel;
 
-using static Reclaim.Desktop.Ui;
+using static Reclaim.Desktop.Views.Ui;
 namespace Reclaim.Desktop.Views;
 /// <summary>
 /// Page that reports which Samsung phones the computer sees over USB; it only reads USB device
