@@ -21,6 +21,7 @@ using Avalonia.Media.Imaging;
 using Reclaim.Core;
 using Reclaim.Desktop;
 using Syvalix.Licensing;
+using LicenseException = Syvalix.Licensing.LicenseException;
 
 namespace Reclaim.Desktop.Views;
 
@@ -65,10 +66,10 @@ public sealed class MainWindow : Window
         Title = "Phone Reclaim";
         Width = Settings.WindowWidth ?? 1180;
         Height = Settings.WindowHeight ?? 800;
-        if (Settings.WindowLeft is { } left && Settings.WindowTop is { } top)
+        if (Settings.WindowLeft is { } x && Settings.WindowTop is { } y)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
-            Position = new PixelPoint((int)left, (int)top);
+            Position = new PixelPoint((int)x, (int)y);
         }
         if (Settings.WindowMaximized) WindowState = WindowState.Maximized;
         Background = Ui.Brush("#F4F7F6");
@@ -178,13 +179,6 @@ public sealed class MainWindow : Window
     {
         var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = title, AllowMultiple = false });
         return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
-    }
-
-    public async Task<bool> ConfirmAsync(string title, string message, string action, bool danger = false)
-    {
-        var window = new ConfirmWindow(title, message, action, danger);
-        await window.ShowDialog(this);
-        return window.Confirmed;
     }
 
     public async Task SaveReportAsync<T>(string title, string suggestedFileName, T report)
