@@ -237,7 +237,8 @@ namespace Reclaim.Desktop.Views
         /// <summary>
         /// Runs one scan under main.RunAsync, which supplies the cancellation token. open is called
         /// inside, so an UnauthorizedAccessException becomes a "Permission needed" message; no
-        /// other exception is caught here. The source is disposed when its using block ends.
+        /// other exception is caught here. The source is disposed when its using block ends, even
+        /// when the scan throws or is cancelled, so the drive or image file is released.
         /// </summary>
         private async Task ScanAsync(Func<ICardSource> open, string name, string? destination)
         {
@@ -302,7 +303,7 @@ namespace Reclaim.Desktop.Views
                         $"{report.Recovered:N0} files ({report.Photos:N0} photos, {report.Videos:N0} videos).",
                         preview ? null : report.Folder);
                 }
-            }, indeterminate: true);
+            }, showProgress: true);
         }
 
         /// <summary>
