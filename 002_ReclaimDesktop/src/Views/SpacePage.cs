@@ -38,6 +38,9 @@ internal sealed class SpacePage : UserControl
     private readonly ObservableCollection<SpaceGroup> groups = [];
     private readonly ObservableCollection<PhoneAppUsage> apps = [];
     private readonly ObservableCollection<RecoverableFile> files = [];
+    /// <summary>
+    /// The bar works in percent, 0 to 100, matching UsedPercent.
+    /// </summary>
     private readonly ProgressBar phoneBar = new() { Height = 10, Maximum = 100, Foreground = Ui.Brush("#087E78") };
     private readonly TextBlock phoneLabel = new() { Classes = { "label" } };
     private readonly TextBlock headline = Ui.H2("Phone not checked yet");
