@@ -20,7 +20,9 @@ public sealed class RecoverableFile : INotifyPropertyChanged
     public DateTimeOffset? Modified { get; init; }
     public string Evidence { get; init; } = "Existing file";
     public RecoveryCategory RecoveryCategory { get; init; }
-    public MediaOrigin Origin { get; init; } = new("other", "Other shared folders");
+    MediaOrigin? origin;
+    /// <summary>The folder group; unless set, judged from <see cref="RelativePath"/>.</summary>
+    public MediaOrigin Origin { get => origin ?? MediaOriginClassifier.Classify(RelativePath); init => origin = value; }
     /// <summary>The last path segment, with either slash as separator.</summary>
     public string Name => SourcePath[(SourcePath.LastIndexOfAny(['/', '\\']) + 1)..];
     public FileKind Kind => FileTypes.Classify(Name);

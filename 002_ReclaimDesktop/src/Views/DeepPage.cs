@@ -106,7 +106,7 @@ internal sealed class DeepPage : UserControl
                     summary.Text = "See the status below. A failed check doesn't mean your data is unrecoverable.";
                 }
             }
-        }, reportProgress: false);
+        }, showProgress: false);
     }
 
     private async Task ExportAsync()

@@ -63,7 +63,7 @@ internal sealed class DeletedPage : UserControl
         var messages = Ui.Ghost("Open Messages on phone");
         messages.Click += async (_, _) => await OpenAppAsync(PhoneRecoveryApp.Messages);
         var files = Ui.Ghost("Open Files on phone");
-        files.Click += async (_, _) => await OpenAppAsync(PhoneRecoveryApp.FilesTrash);
+        files.Click += async (_, _) => await OpenAppAsync(PhoneRecoveryApp.Files);
         var help = Ui.Ghost("Messages trash help ↗");
         help.Click += (_, _) => MainWindow.OpenUrl("https://support.google.com/messages/answer/16962293");
 
@@ -258,7 +258,7 @@ internal sealed class DeletedPage : UserControl
             var report = await service.ExportAsync(source, selected, dest, progress, ct);
             main.Status = $"Finished. {report.Saved:N0} saved · {report.Failed:N0} failed.";
             main.RecordTask("Saved deleted-item candidates", phone.Model, $"{report.Saved:N0} saved, {report.Failed:N0} failed.", report.Folder);
-        }, persistent: true);
+        }, showProgress: true);
     }
 
     /// <summary>

@@ -302,7 +302,7 @@ sealed class RecoverPage : UserControl
             // source takes the plain copy path below.
             if (remove && moveDevice is not null)
             {
-                var move = await new PhoneSpaceService(main.Adb).CopyToComputerAsync(src.Id, selected, chosen, removeOriginals: true, progress: progress, cancellation: ct);
+                var move = await new PhoneSpaceService(main.Adb).CopyToComputerAsync(src.Id, selected, chosen, deleteFromPhone: true, progress: progress, ct: ct);
                 // Ordinal set of source paths whose phone originals were actually deleted; entries
                 // that failed verification are not in it.
                 var removed = move.Entries.Where(entry => entry.DeletedFromPhone).Select(entry => entry.Source).ToHashSet(StringComparer.Ordinal);
