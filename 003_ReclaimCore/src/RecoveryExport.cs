@@ -71,8 +71,8 @@ public sealed partial class RecoveryService(AdbService adb)
                 progress?.Report(new ExportProgress(++done, files.Count, item.File.Name));
             }
         }
-        int saved = entries.Count(e => e.Error is null);
-        var report = new ExportReport(session, saved, entries.Count - saved, cancelled, entries);
+        int savedCount = entries.Count(e => e.Error is null);
+        var report = new ExportReport(session, savedCount, entries.Count - savedCount, cancelled, entries);
         await File.WriteAllTextAsync(Path.Combine(session, "recovery-report.json"),
             JsonSerializer.Serialize(new { tool = "Syvalix Phone Reclaim", CreatedUtc = DateTimeOffset.UtcNow, source,
                 verification = "Each copy was checked to have the same SHA-256 as its source. Nothing at the source was changed.",
