@@ -30,7 +30,9 @@ public sealed class MainWindow : Window
     /// <summary>Pages in navigation order; AppSettings.LastPage is an index into this list.</summary>
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
+        ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
+        ("tech", "Tech", m => new TechPage(m)),
     ];
 
     private readonly Dictionary<string, Control> pages = new();
@@ -46,6 +48,7 @@ public sealed class MainWindow : Window
 
     public static string AppVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     public AppSettings Settings { get; } = AppSettings.Load();
+    public AdbService Adb { get; }
     public string Status { get => status.Text ?? ""; set => status.Text = value; }
     public bool IsIdle => running is null;
     public bool IsLicensed => license.Current().IsActive;
@@ -62,6 +65,7 @@ public sealed class MainWindow : Window
             -----END PUBLIC KEY-----
             """, AppSettings.Folder);
         license = new LicenseClient(product);
+        Adb = new AdbService(Settings.AdbPath);
 
         Title = "Phone Reclaim";
         Width = Settings.WindowWidth ?? 1180;
@@ -179,6 +183,24 @@ public sealed class MainWindow : Window
     {
         var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = title, AllowMultiple = false });
         return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
+    }
+
+    public async Task<bool> ConfirmAsync(string title, string message, string action, bool danger = false)
+    {
+        var window = new ConfirmWindow(title, message, action, danger);
+        await window.ShowDialog(this);
+        return window.Confirmed;
+    }
+
+    public Task<IReadOnlyList<AndroidDevice>> RefreshDevicesAsync(CancellationToken ct) => Adb.DevicesAsync(ct);
+
+    /// <summary>The first phone that trusts this computer; IOException with what to do when there is none.</summary>
+    public async Task<AndroidDevice> ReadyPhoneAsync(CancellationToken ct = default)
+    {
+        var devices = await RefreshDevicesAsync(ct);
+        return devices.FirstOrDefault(d => d.IsAuthorized) ?? throw new IOException(devices.Count == 0
+            ? "No Android phone found. Connect it with a USB cable and turn on USB debugging."
+            : "Phone detected but not ready. Unlock it and approve this computer.");
     }
 
     public async Task SaveReportAsync<T>(string title, string suggestedFileName, T report)
