@@ -17,7 +17,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Reclaim.Core;
-using static Reclaim.Desktop.Ui;
+using static Reclaim.Desktop.Views.Ui;
 
 namespace Reclaim.Desktop.Views;
 
@@ -533,7 +533,7 @@ internal sealed class CleanupPage : UserControl
                     // folder results use the local thumbnailer.
                     if (s is not null && helper is not null)
                     {
-                        var bytes = await helper.ThumbnailAsync(ParseId(t.Photo.Path), 280, cts.Token);
+                        var bytes = await helper.ThumbnailAsync(t.Photo.MediaId, cts.Token);
                         using var stream = new MemoryStream(bytes);
                         bitmap = Bitmap.DecodeToWidth(stream, 140, BitmapInterpolationMode.HighQuality);
                     }
@@ -631,7 +631,7 @@ internal sealed class CleanupPage : UserControl
                 // Unticking the moved photos clears the selection count; the tiles stay listed
                 // until the next check.
                 foreach (var p in chosen) p.IsSelected = false;
-            }, confirmCleanup: false);
+            }, showProgress: false);
             return;
         }
 
@@ -643,7 +643,7 @@ internal sealed class CleanupPage : UserControl
 
         if (!await main.ConfirmAsync("Copy, then delete from the phone?",
             $"{chosen.Count:N0} photos ({FileTypes.FormatSize(chosen.Sum(p => p.Size))}) will be copied to a folder you choose. Each one is removed from the phone only after its copy matches exactly. The photos marked Keep stay on the phone.",
-            "Choose folder and continue", cleanup: true))
+            "Choose folder and continue", danger: true))
         {
             return;
         }
@@ -670,7 +670,7 @@ internal sealed class CleanupPage : UserControl
             });
 
             var report = await new PhoneSpaceService(main.Adb).CopyToComputerAsync(
-                s, files, dest, deleteAfterCopy: true, progress, ct);
+                s, files, dest, deleteFromPhone: true, progress, ct);
 
             // Only entries the service reports as deleted from the phone are pruned; photos that
             // failed stay listed and ticked.
@@ -688,7 +688,7 @@ internal sealed class CleanupPage : UserControl
                        (report.Failed > 0 ? $" {report.Failed:N0} kept on the phone." : "");
             main.Status = "Done. " + done;
             main.RecordTask("Cleaned up photos", deviceName, done, report.Folder);
-        }, confirmCleanup: true);
+        }, showProgress: true);
     }
 
     // MARK: Shrinking big videos and photos
@@ -725,7 +725,7 @@ internal sealed class CleanupPage : UserControl
 
             main.Status = files.Length == 0 ? "No big videos or photos found."
                 : $"{files.Length:N0} big videos and photos, {FileTypes.FormatSize(files.Sum(f => f.Size ?? 0))} in all. Tick the ones to shrink.";
-        }, confirmCleanup: false);
+        }, showProgress: false);
     }
 
     private void UpdateBigLabel()
@@ -797,7 +797,7 @@ internal sealed class CleanupPage : UserControl
                        $". Originals are in {report.Folder}.";
             main.Status = "Done. " + done;
             main.RecordTask("Shrank videos and photos", bigModel, done, report.Folder);
-        }, confirmCleanup: true);
+        }, showProgress: true);
     }
 
     // MARK: Small helpers
