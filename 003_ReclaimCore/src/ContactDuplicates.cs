@@ -89,5 +89,5 @@ public sealed record ContactDuplicateGroup(IReadOnlyList<PhoneContact> Contacts,
 {
     /// <summary>The name of the most complete contact.</summary>
     public string Title => Contacts.OrderByDescending(c => c.Completeness).First().DisplayName;
-    public string Detail => $"{Contacts.Count} contacts · same {Reason}";
+    public string Detail => $"{Contacts.Count} contacts · {Reason}";
 }

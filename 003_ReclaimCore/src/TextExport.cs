@@ -177,7 +177,7 @@ public sealed class TextExportService
                     thread.Title,
                     thread.Addresses,
                     thread.Names,
-                    messages = messages.Select(m => ToJson(m, saved, threadDir))
+                    Messages = messages.Select(m => ToJson(m, saved, threadDir))
                 }, Indented), CancellationToken.None).ConfigureAwait(false);
 
             conversations++;
@@ -211,11 +211,11 @@ public sealed class TextExportService
     private static object ToJson(TextMessage m, IReadOnlyDictionary<long, string> saved, string folder) => new
     {
         m.Kind, m.Id, m.Address, m.Box,
-        date = m.Date.ToString("o"), m.Body, m.Bytes,
-        attachments = m.Parts.Select(p => new
+        Date = m.Date.ToString("o"), m.Body, m.Bytes,
+        Attachments = m.Parts.Select(p => new
         {
             p.Id, p.Name, p.ContentType, p.Bytes,
-            path = saved.TryGetValue(p.Id, out var path)
+            File = saved.TryGetValue(p.Id, out var path)
                 ? Path.GetRelativePath(folder, path).Replace('\\', '/') : null
         })
     };
