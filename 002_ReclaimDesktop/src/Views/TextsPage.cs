@@ -53,7 +53,7 @@ internal sealed class TextsPage : UserControl
     /// </summary>
     private TextsHelperClient? helper;
     private string? serial;
-    private string? deviceName = "";
+    private string deviceName = "";
     /// <summary>
     /// Assigned only after MessagesAsync returns, so if loading fails, the previously opened
     /// conversation stays the target of save and delete.
@@ -282,8 +282,8 @@ internal sealed class TextsPage : UserControl
             TextsHelperClient.DeleteWindow? window = null;
             var report = await new TextCleanupService().SaveThenDeleteAsync(
                 client, [thread], conversations, delete ? selected : [], dest, delete,
-                cancellationToken: ct,
-                enterWindow: async c =>
+                null, ct,
+                deleteWindow: async c =>
                 {
                     // SaveThenDeleteAsync calls this callback to enter the helper's delete window,
                     // and the status text assumes saving has already finished.
@@ -342,8 +342,8 @@ internal sealed class TextsPage : UserControl
             // The print options carry the date bounds, the pictures flag, the device model and the
             // label "Me"; the ffmpeg setting comes from the main window.
             var report = await new TextExportService().ExportAsync(
-                client, [thread], conversations, dest, cancellationToken: ct,
-                print: new PrintOptions(from, to, pictures, deviceName, "Me"), ffmpeg: main.Ffmpeg);
+                client, [thread], conversations, dest, null, ct,
+                print: new PrintOptions(from, to, pictures, deviceName, "Me"), pdf: true, ffmpeg: main.Ffmpeg);
 
             // The first subfolder inside the export folder is used if there is one, otherwise the
             // export folder itself; that folder is reported, recorded and opened.
