@@ -12,7 +12,7 @@ namespace Reclaim.Core;
 public static class CallLogPrinter
 {
     public static void WritePdf(string path, IReadOnlyList<CallRecord> calls, string phoneName,
-        TrueTypeFont font)
+        TrueTypeFont? font)
     {
         using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         // 612 by 792 points is the US Letter page size.

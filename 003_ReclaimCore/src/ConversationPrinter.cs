@@ -81,8 +81,8 @@ public static class ConversationPrinter
 
     /// <summary>Write the export as a PDF laid out like a conversation.</summary>
     public static async Task WritePdfAsync(string path, TextThread thread, IReadOnlyList<TextMessage> messages,
-        IReadOnlyDictionary<long, string> attachmentFiles, PrintOptions options, FfmpegTool ffmpeg,
-        TrueTypeFont font, CancellationToken ct)
+        IReadOnlyDictionary<long, string> attachmentFiles, PrintOptions options, FfmpegTool? ffmpeg,
+        TrueTypeFont? font, CancellationToken ct)
     {
         // The range test is delegated to options.Includes, and sorting puts the first and last
         // dates at included[0] and included[^1].
@@ -465,7 +465,7 @@ public static class ConversationPrinter
     }
 
     /// A small, print-size JPEG of a photo, or null if it cannot be read.
-    static async Task<byte[]> LoadPictureAsync(string path, FfmpegTool ffmpeg, CancellationToken ct)
+    static async Task<byte[]> LoadPictureAsync(string path, FfmpegTool? ffmpeg, CancellationToken ct)
     {
         // ffmpeg may be null, and then only the raw-file fallback is tried.
         if (ffmpeg?.IsAvailable == true)
