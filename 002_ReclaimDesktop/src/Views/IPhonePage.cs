@@ -18,7 +18,8 @@ namespace Reclaim.Desktop.Views;
 
 /// <summary>
 /// Recovery from an iPhone: check it, copy its photos and videos off, or read
-/// an iPhone backup that already sits on this computer.
+/// an iPhone backup that already sits on this computer. iPhones are pages of their own
+/// because Google's adb can't reach them; this offers what they really support.
 ///
 /// Nothing here writes to an iPhone, and a backup is only ever read.
 /// </summary>
@@ -156,7 +157,8 @@ internal sealed class IPhonePage : UserControl
             Ui.Card(routeNote, 0)) };
         Content = page;
         // The device listing is started but not awaited, so the page appears while devices are
-        // still being found. ListAsync sets the headline when it finishes.
+        // still being found. ListAsync sets the headline when it finishes, and catches IOException
+        // itself so that case never goes unobserved.
         _ = ListAsync();
         // Runs synchronously during construction, so the backup list is filled before the page is
         // first shown.
@@ -250,7 +252,7 @@ internal sealed class IPhonePage : UserControl
             // Task.Run moves the export off the calling thread. The token goes to both Task.Run
             // and the export, so a cancel stops a queued or running export.
             var r = await Task.Run(() => reader.ExportAsync(
-                dest, photos, texts, contacts, calls, convertHeic: true,
+                dest, photos, texts, contacts, calls, pdf: true,
                 ffmpeg: main.Ffmpeg, progress: progress, ct), ct);
 
             var s = $"{r.Photos:N0} photos and videos, {r.Conversations:N0} conversations ({r.Messages:N0} messages), {r.Contacts:N0} contacts, {r.Calls:N0} calls.";
@@ -258,7 +260,7 @@ internal sealed class IPhonePage : UserControl
             main.Status = "Saved " + s + (r.Warnings.Count > 0 ? " " + r.Warnings[0] : "");
             main.RecordTask("Saved from an iPhone backup", info.DeviceName, s, r.Folder);
             MainWindow.OpenFolder(r.Folder);
-        }, allowCancel: true);
+        }, showProgress: true);
     }
 
     private async Task ListAsync()
@@ -383,7 +385,7 @@ internal sealed class IPhonePage : UserControl
                 // CancellationToken.None keeps a user's cancel from also stopping the unmount.
                 await service.UnmountAsync(mount, CancellationToken.None);
             }
-        }, allowCancel: true);
+        }, showProgress: true);
     }
 
     /// <summary>
