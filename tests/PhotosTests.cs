@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Reclaim.Tests;
 
-/// <summary>Photo clean-up and shrinking, on pictures and videos made here with ffmpeg.</summary>
+/// <summary>Photo clean-up and shrinking, on pictures and videos made here with ffmpeg; the phone is
+/// a folder served by stubs/adb and stubs/phone-helper.</summary>
 [Collection("phone")]
 public sealed class PhotosTests : IDisposable
 {
@@ -21,6 +22,43 @@ public sealed class PhotosTests : IDisposable
     }
 
     static void Picture(string file, string source, params string[] extra) => Ffmpeg(file, ["-f", "lavfi", "-i", source + "=s=320x240", "-frames:v", "1", .. extra]);
+
+    /// <summary>Two identical copies, two versions of one shot, a blurry picture and a screenshot.</summary>
+    static void MakePictures(string folder)
+    {
+        Picture(Path.Combine(folder, "a.jpg"), "testsrc2");
+        Directory.CreateDirectory(Path.Combine(folder, "old"));
+        File.Copy(Path.Combine(folder, "a.jpg"), Path.Combine(folder, "old", "a.jpg"));
+        Picture(Path.Combine(folder, "b1.png"), "mandelbrot");
+        Ffmpeg(Path.Combine(folder, "b2.jpg"), "-i", Path.Combine(folder, "b1.png"), "-q:v", "9");
+        Picture(Path.Combine(folder, "blur.jpg"), "testsrc", "-vf", "gblur=sigma=12");
+        Picture(Path.Combine(folder, "Screenshots", "Screenshot_1.png"), "smptebars");
+    }
+
+    /// <summary>Checks the groups and returns the ticked extras: the copy and one of the two shots.</summary>
+    static List<PhotoInfo> AssertGroups(PhotoCleanupResult r)
+    {
+        Assert.Equal(6, r.PhotosChecked);
+        Assert.Equal(["a.jpg", "a.jpg"], Assert.Single(r.Exact).Photos.Select(p => p.Name));
+        Assert.Equal(["b1.png", "b2.jpg"], Assert.Single(r.Similar).Photos.Select(p => p.Name).Order());
+        Assert.Equal("blur.jpg", Assert.Single(r.Blurry).Name);
+        Assert.Equal("Screenshot_1.png", Assert.Single(r.Screenshots).Name);
+        return r.Exact.Concat(r.Similar).SelectMany(g => g.Photos).Where(p => p.IsSelected).ToList();
+    }
+
+    /// <summary>A phone folder with the sample phone's phone.json, and adb pointed at it.</summary>
+    (AdbService Adb, string Serial, string Phone, string Stubs) MakePhone()
+    {
+        var stubs = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
+        stubs = Path.Combine(stubs, "stubs");
+        var phone = Path.Combine(dir, "phone");
+        Directory.CreateDirectory(phone);
+        File.Copy(Path.Combine(stubs, "phone", "phone.json"), Path.Combine(phone, "phone.json"));
+        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
+        var serial = JsonDocument.Parse(File.ReadAllText(Path.Combine(phone, "phone.json"))).RootElement.GetProperty("serial").GetString()!;
+        return (new AdbService(Path.Combine(stubs, "adb")), serial, phone, stubs);
+    }
 
     [Fact]
     public void ImageMathOnKnownPixels()
@@ -38,55 +76,59 @@ public sealed class PhotosTests : IDisposable
     [Fact]
     public async Task FolderCheckFindsCopiesSimilarBlurryAndScreenshotsThenMovesTheTicked()
     {
-        Picture(Path.Combine(dir, "a.jpg"), "testsrc2");
-        Directory.CreateDirectory(Path.Combine(dir, "old"));
-        File.Copy(Path.Combine(dir, "a.jpg"), Path.Combine(dir, "old", "a.jpg"));
-        Picture(Path.Combine(dir, "b1.png"), "mandelbrot");
-        Ffmpeg(Path.Combine(dir, "b2.jpg"), "-i", Path.Combine(dir, "b1.png"), "-q:v", "9");
-        Picture(Path.Combine(dir, "blur.jpg"), "testsrc", "-vf", "gblur=sigma=12");
-        Picture(Path.Combine(dir, "Screenshots", "Screenshot_1.png"), "smptebars");
-
+        MakePictures(dir);
         var warnings = new List<string>();
-        var r = await PhotoCleanup.AnalyzeAsync(await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(), dir, null!, warnings, default), PhotoCleanup.HashLocalAsync, null!, default);
-        Assert.Equal(6, r.PhotosChecked);
-        Assert.Equal(["a.jpg", "a.jpg"], Assert.Single(r.Exact).Photos.Select(p => p.Name));
-        Assert.Equal(["b1.png", "b2.jpg"], Assert.Single(r.Similar).Photos.Select(p => p.Name).Order());
-        Assert.Equal("blur.jpg", Assert.Single(r.Blurry).Name);
-        Assert.Equal("Screenshot_1.png", Assert.Single(r.Screenshots).Name);
+        var chosen = AssertGroups(await PhotoCleanup.AnalyzeAsync(
+            await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(), dir, null!, warnings, default), PhotoCleanup.HashLocalAsync, null!, default));
 
-        // The extras are ticked; moving them keeps their place under a review folder.
-        var chosen = r.Exact.Concat(r.Similar).SelectMany(g => g.Photos).Where(p => p.IsSelected).ToList();
         var (moved, review, errors) = await PhotoCleanup.MoveToReviewFolderAsync(dir, chosen, default);
         Assert.Equal((2, 0), (moved, errors.Count));
         Assert.All(chosen, p => Assert.True(File.Exists(Path.Combine(review, Path.GetRelativePath(dir, p.Path))) && !File.Exists(p.Path)));
         Assert.Equal(2, JsonDocument.Parse(File.ReadAllText(Path.Combine(review, "moved-files.json"))).RootElement.GetArrayLength());
 
-        // Without ffmpeg only the identical copies are found.
-        r = await PhotoCleanup.AnalyzeAsync(await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(Path.Combine(dir, "none")), dir, null!, warnings, default), PhotoCleanup.HashLocalAsync, null!, default);
+        // Without ffmpeg only identical copies are found.
+        var again = Path.Combine(dir, "again");
+        MakePictures(again);
+        var r = await PhotoCleanup.AnalyzeAsync(
+            await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(Path.Combine(dir, "none")), again, null!, warnings, default), PhotoCleanup.HashLocalAsync, null!, default);
         Assert.Single(r.Exact);
         Assert.Empty(r.Similar.Concat<object>(r.Blurry));
         Assert.NotEmpty(warnings);
     }
 
     [Fact]
+    public async Task PhoneCheckFindsTheSameGroupsThenCopyAndDeleteRemovesTheTicked()
+    {
+        var (adb, serial, phone, stubs) = MakePhone();
+        MakePictures(Path.Combine(phone, "sdcard", "DCIM"));
+        List<PhotoInfo> chosen;
+        await using (var helper = await TextsHelperClient.StartAsync(adb, serial, Path.Combine(stubs, "reclaim-helper.apk"), default))
+        {
+            await helper.EnsureDataSupportAsync(default);
+            var page = await helper.MediaAsync(0, 250, default);
+            chosen = AssertGroups(await PhotoCleanup.AnalyzeAsync(page.Items.Select(PhotoCleanup.FromPhone).ToList(),
+                (p, c) => adb.HashPhoneFileAsync(serial, p.Path, c), null!, default));
+        }
+
+        var files = chosen.Select(p => new RecoverableFile { SourcePath = p.Path, RelativePath = p.Path[8..], Size = p.Size, Modified = p.Date }).ToArray();
+        var report = await new PhoneSpaceService(adb).CopyToComputerAsync(serial, files, dir, deleteFromPhone: true, null, default);
+        Assert.Equal(2, report.Deleted);
+        Assert.All(chosen, p => Assert.False(File.Exists(Path.Combine(phone, p.Path[1..]))));
+        Assert.All(files, f => Assert.True(File.Exists(Path.Combine(report.Folder, f.RelativePath))));
+    }
+
+    [Fact]
     public async Task ShrinkKeepsOriginalsAndPutsSmallerCopiesBackWithTheirDates()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
-        var phone = Path.Combine(dir, "phone");
+        var (adb, serial, phone, _) = MakePhone();
         var camera = Path.Combine(phone, "sdcard", "DCIM", "Camera");
-        Directory.CreateDirectory(camera);
-        File.Copy(Path.Combine(root, "stubs", "phone", "phone.json"), Path.Combine(phone, "phone.json"));
         Ffmpeg(Path.Combine(camera, "VID_1.mp4"), "-f", "lavfi", "-i", "testsrc2=s=320x240:d=2", "-f", "lavfi", "-i", "sine=d=2", "-c:v", "libx264", "-qp", "0", "-shortest");
         // A low-quality JPEG would not get 10% smaller, so it is kept as it is.
         Picture(Path.Combine(camera, "IMG_1.jpg"), "mandelbrot", "-q:v", "25");
         var date = new DateTime(2023, 5, 1, 12, 0, 0, DateTimeKind.Utc);
         var originals = Directory.GetFiles(camera).ToDictionary(Path.GetFileName, File.ReadAllBytes);
         foreach (var f in Directory.GetFiles(camera)) File.SetLastWriteTimeUtc(f, date);
-        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
 
-        var adb = new AdbService(Path.Combine(root, "stubs", "adb"));
-        var serial = JsonDocument.Parse(File.ReadAllText(Path.Combine(phone, "phone.json"))).RootElement.GetProperty("serial").GetString()!;
         var files = (await adb.CheckPhoneSpaceAsync(serial, default)).Files.Where(PhoneShrinkService.CanShrink).ToArray();
         var report = await new PhoneShrinkService(adb, new FfmpegTool()).ShrinkAsync(serial, files, dir, 1, null, default);
 
