@@ -21,6 +21,7 @@ using Avalonia.Media.Imaging;
 using Reclaim.Core;
 using Reclaim.Desktop;
 using Syvalix.Licensing;
+using LicenseException = Syvalix.Licensing.LicenseException;
 
 namespace Reclaim.Desktop.Views;
 
@@ -29,7 +30,9 @@ public sealed class MainWindow : Window
     /// <summary>Pages in navigation order; AppSettings.LastPage is an index into this list.</summary>
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
+        ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
+        ("tech", "Tech", m => new TechPage(m)),
     ];
 
     private readonly Dictionary<string, Control> pages = new();
@@ -45,6 +48,7 @@ public sealed class MainWindow : Window
 
     public static string AppVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     public AppSettings Settings { get; } = AppSettings.Load();
+    public AdbService Adb { get; }
     public string Status { get => status.Text ?? ""; set => status.Text = value; }
     public bool IsIdle => running is null;
     public bool IsLicensed => license.Current().IsActive;
@@ -61,14 +65,15 @@ public sealed class MainWindow : Window
             -----END PUBLIC KEY-----
             """, AppSettings.Folder);
         license = new LicenseClient(product);
+        Adb = new AdbService(Settings.AdbPath);
 
         Title = "Phone Reclaim";
         Width = Settings.WindowWidth ?? 1180;
         Height = Settings.WindowHeight ?? 800;
-        if (Settings.WindowLeft is { } left && Settings.WindowTop is { } top)
+        if (Settings.WindowLeft is { } x && Settings.WindowTop is { } y)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
-            Position = new PixelPoint((int)left, (int)top);
+            Position = new PixelPoint((int)x, (int)y);
         }
         if (Settings.WindowMaximized) WindowState = WindowState.Maximized;
         Background = Ui.Brush("#F4F7F6");
@@ -185,6 +190,17 @@ public sealed class MainWindow : Window
         var window = new ConfirmWindow(title, message, action, danger);
         await window.ShowDialog(this);
         return window.Confirmed;
+    }
+
+    public Task<IReadOnlyList<AndroidDevice>> RefreshDevicesAsync(CancellationToken ct) => Adb.DevicesAsync(ct);
+
+    /// <summary>The first phone that trusts this computer; IOException with what to do when there is none.</summary>
+    public async Task<AndroidDevice> ReadyPhoneAsync(CancellationToken ct = default)
+    {
+        var devices = await RefreshDevicesAsync(ct);
+        return devices.FirstOrDefault(d => d.IsAuthorized) ?? throw new IOException(devices.Count == 0
+            ? "No Android phone found. Connect it with a USB cable and turn on USB debugging."
+            : "Phone detected but not ready. Unlock it and approve this computer.");
     }
 
     public async Task SaveReportAsync<T>(string title, string suggestedFileName, T report)
