@@ -30,6 +30,7 @@ public sealed class MainWindow : Window
     /// <summary>Pages in navigation order; AppSettings.LastPage is an index into this list.</summary>
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
+        ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
         ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
         ("tech", "Tech", m => new TechPage(m)),
