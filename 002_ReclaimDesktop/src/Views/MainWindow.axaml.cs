@@ -31,6 +31,7 @@ public sealed class MainWindow : Window
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
         ("card", "Memory card", m => new CardPage(m)),
+        ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
         ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
         ("tech", "Tech", m => new TechPage(m)),
