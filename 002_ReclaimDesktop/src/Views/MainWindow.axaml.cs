@@ -51,6 +51,11 @@ public sealed class MainWindow : Window
     public static string AppVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     public AppSettings Settings { get; } = AppSettings.Load();
     public AdbService Adb { get; }
+    public FfmpegTool Ffmpeg { get; } = new();
+    /// <summary>The helper connection the last ConnectHelperAsync made; shared by every page until disconnected.</summary>
+    public TextsHelperClient? Helper { get; private set; }
+    private string? helperSerial;
+    private static string HelperApk => Path.Combine(AppContext.BaseDirectory, "helper", "reclaim-helper.apk");
     public string Status { get => status.Text ?? ""; set => status.Text = value; }
     public bool IsIdle => running is null;
     public bool IsLicensed => license.Current().IsActive;
@@ -116,7 +121,12 @@ public sealed class MainWindow : Window
 
         if (PageList.Length > 0) nav.SelectedIndex = Math.Clamp(Settings.LastPage, 0, PageList.Length - 1);
         Status = "Ready.";
-        Closing += (_, _) => SaveWindow();
+        Closing += (_, _) =>
+        {
+            SaveWindow();
+            // The helper may hold the default-SMS role, so it is stopped before the app goes.
+            DisconnectHelperAsync().GetAwaiter().GetResult();
+        };
     }
 
     private void Show(int index)
@@ -203,6 +213,28 @@ public sealed class MainWindow : Window
         return devices.FirstOrDefault(d => d.IsAuthorized) ?? throw new IOException(devices.Count == 0
             ? "No Android phone found. Connect it with a USB cable and turn on USB debugging."
             : "Phone detected but not ready. Unlock it and approve this computer.");
+    }
+
+    /// <summary>The helper on the ready phone, started there unless it already runs on that phone.</summary>
+    public async Task<(TextsHelperClient Client, AndroidDevice Device)> ConnectHelperAsync(CancellationToken ct)
+    {
+        var device = await ReadyPhoneAsync(ct);
+        if (Helper is null || helperSerial != device.Serial)
+        {
+            await DisconnectHelperAsync();
+            if (!File.Exists(HelperApk)) throw new IOException("The phone helper app is missing from this build.");
+            Helper = await TextsHelperClient.StartAsync(Adb, device.Serial, HelperApk, ct);
+            helperSerial = device.Serial;
+        }
+        return (Helper, device);
+    }
+
+    public async Task DisconnectHelperAsync()
+    {
+        var helper = Helper;
+        Helper = null;
+        // An IOException while shutting the helper down is ignored, so the app still ends up disconnected.
+        if (helper is not null) { try { await helper.DisposeAsync().ConfigureAwait(false); } catch (IOException) { } }
     }
 
     public async Task SaveReportAsync<T>(string title, string suggestedFileName, T report)
