@@ -30,7 +30,11 @@ public sealed class MainWindow : Window
     /// <summary>Pages in navigation order; AppSettings.LastPage is an index into this list.</summary>
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
+        ("recover", "Find & save files", m => new RecoverPage(m)),
+        ("deleted", "Deleted items", m => new DeletedPage(m)),
+        ("deep", "Deep scan", m => new DeepPage(m)),
         ("card", "Memory card", m => new CardPage(m)),
+        ("space", "Free up space", m => new SpacePage(m)),
         ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
         ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
