@@ -127,9 +127,10 @@ public sealed partial class AdbService
         return r.Code is 0 or 1 ? r.Code == 0 : throw new IOException($"Couldn't look for {path} on the phone: {r.Message}");
     }
 
-    /// <summary>Renames in one phone command, never over an existing file.</summary>
+    /// <summary>Renames in one phone command, replacing what is at <paramref name="to"/>, so the place
+    /// is never empty (PhoneShrinkService swaps a smaller copy in; PhoneRestoreService looks first).</summary>
     public async Task ReplacePhoneFileAsync(string serial, string from, string to, CancellationToken ct)
-        => Check(await ShellAsync(serial, $"mv -n {Q(from)} {Q(to)}", ct).ConfigureAwait(false), $"Couldn't move {from} into place");
+        => Check(await ShellAsync(serial, $"mv -f {Q(from)} {Q(to)}", ct).ConfigureAwait(false), $"Couldn't move {from} into place");
 
     /// <summary>Asks the phone's media scanner to add the file to the gallery.</summary>
     public Task ScanMediaFileAsync(string serial, string path, CancellationToken ct)
