@@ -1,13 +1,52 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Reclaim.Core;
 using Xunit;
 
 namespace Reclaim.Tests;
 
-public sealed class TextsTests
+/// <summary>Texts, contacts, calls and calendar through the helper; the sample helper data is copied into a temp phone.</summary>
+[Collection("phone")]
+public sealed class TextsTests : IDisposable
 {
+    readonly string dir = Directory.CreateTempSubdirectory("texts").FullName;
+    public void Dispose() => Directory.Delete(dir, true);
+
     static JsonElement Json(string s) => JsonDocument.Parse(s.Replace('\'', '"')).RootElement;
+
+    static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
+    string PhoneJson => Path.Combine(dir, "phone", "phone.json");
+    string DefaultSms => JsonDocument.Parse(File.ReadAllText(PhoneJson)).RootElement.GetProperty("defaultSms").GetString()!;
+
+    /// <summary>A phone with the sample phone.json and helper data, and a helper started on it.</summary>
+    async Task<TextsHelperClient> ConnectAsync()
+    {
+        var phone = Path.Combine(dir, "phone");
+        Directory.CreateDirectory(Path.Combine(phone, "helper", "parts"));
+        File.Copy(Path.Combine(Stubs, "phone", "phone.json"), PhoneJson);
+        foreach (var f in Directory.GetFiles(Path.Combine(Stubs, "phone", "helper"), "*", SearchOption.AllDirectories))
+            File.Copy(f, Path.Combine(phone, "helper", Path.GetRelativePath(Path.Combine(Stubs, "phone", "helper"), f)));
+        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
+        var serial = JsonDocument.Parse(File.ReadAllText(PhoneJson)).RootElement.GetProperty("serial").GetString()!;
+        return await TextsHelperClient.StartAsync(new AdbService(Path.Combine(Stubs, "adb")), serial, Path.Combine(Stubs, "reclaim-helper.apk"), default);
+    }
+
+    /// <summary>Checks the cross-reference table against the objects and returns the page and image counts.</summary>
+    static (int Pages, int Images) Pdf(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var text = Encoding.Latin1.GetString(bytes);
+        Assert.StartsWith("%PDF-1.", text);
+        Assert.EndsWith("%%EOF\n", text);
+        var xref = int.Parse(Regex.Match(text, @"startxref\n(\d+)").Groups[1].Value);
+        Assert.StartsWith("xref", text[xref..]);
+        var offsets = Regex.Matches(text[xref..], @"(\d{10}) 00000 n").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+        for (int i = 0; i < offsets.Length; i++) Assert.StartsWith($"{i + 1} 0 obj", text[offsets[i]..]);
+        var pages = Regex.Matches(text, @"/Type /Page ").Count;
+        Assert.Equal(pages, int.Parse(Regex.Match(text, @"/Type /Pages /Count (\d+)").Groups[1].Value));
+        return (pages, Regex.Matches(text, "/Subtype /Image").Count);
+    }
 
     [Fact]
     public void TextsParserReadsThreadsAndMessages()
@@ -89,5 +128,103 @@ public sealed class TextsTests
         var bob = groups.Single(g => g.Contacts.Count == 3);
         Assert.Equal(("Robert", "same phone number, same email", "3 contacts · same phone number, same email"), (bob.Title, bob.Reason, bob.Detail));
         Assert.Equal("same name", groups.Single(g => g.Contacts.Count == 2).Reason);
+    }
+
+    [Fact]
+    public async Task TextsJobSavesThenDeletesOnThePhoneAndPrintsAPdf()
+    {
+        await using var client = await ConnectAsync();
+        var threads = await client.ThreadsAsync(default);
+        Assert.Equal(5, threads.Count);
+        Assert.Empty(await client.MessagesAsync(5, default));
+        var thread = threads.Single(t => t.MmsCount == 1);
+        var messages = await client.MessagesAsync(thread.Id, default);
+
+        var report = await new TextCleanupService().SaveThenDeleteAsync(client, [thread],
+            new Dictionary<long, IReadOnlyList<TextMessage>> { [thread.Id] = messages }, [messages[0]], dir, true, null, default,
+            async c => await client.EnterDeleteWindowAsync(c));
+        Assert.Equal((3, 1, 0), (report.Saved, report.Deleted, report.Failed));
+        Assert.Equal(2, (await client.MessagesAsync(thread.Id, default)).Count);
+        Assert.Equal("com.google.android.apps.messaging", DefaultSms);
+        var conversation = Directory.GetDirectories(report.ExportFolder!).Single();
+        Assert.True(File.Exists(Path.Combine(conversation, "conversation.html")));
+        var mms = JsonDocument.Parse(File.ReadAllText(Path.Combine(conversation, "conversation.json"))).RootElement
+            .GetProperty("Messages").EnumerateArray().Single(m => m.GetProperty("Kind").GetString() == "mms");
+        var picture = Path.Combine(conversation, mms.GetProperty("Attachments")[0].GetProperty("File").GetString()!);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Stubs, "phone", "helper", "parts", "101")), File.ReadAllBytes(picture));
+
+        // The PDF loads the remaining messages from the phone; the date range keeps the picture message only.
+        var day = messages.Single(m => m.Kind == "mms").Date.LocalDateTime.Date;
+        var pdf = await new TextExportService().ExportAsync(client, [thread], new Dictionary<long, IReadOnlyList<TextMessage>>(), dir, null, default,
+            new PrintOptions(new DateTimeOffset(day), new DateTimeOffset(day.AddDays(1)), true, "Pixel 7", "Me"), pdf: true, ffmpeg: new FfmpegTool());
+        Assert.Equal(1, pdf.Attachments);
+        Assert.Equal((1, 1), Pdf(Path.Combine(Directory.GetDirectories(pdf.Folder).Single(), "conversation.pdf")));
+    }
+
+    [Fact]
+    public async Task ContactsJobReadsSavesAndLinksDuplicates()
+    {
+        await using var client = await ConnectAsync();
+        await client.EnsureDataSupportAsync(default);
+        var contacts = await client.ContactsAsync(default);
+        var calls = await client.CallsAsync(default);
+        var events = await client.EventsAsync(default);
+        Assert.Equal((6, 6, 3), (contacts.Count, calls.Count, events.Count));
+        Assert.Equal([16L, 17L], contacts.Single(c => c.Name == "Dan Brown").RawIds);
+
+        Assert.Equal(6, VCard.Read(VCard.Write(contacts)).Count);
+        Assert.Equal(7, PhoneDataExport.ContactsCsv(contacts).Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Length);
+        Assert.Contains("Missed", PhoneDataExport.CallsCsv(calls));
+        Assert.Equal(3, Regex.Matches(PhoneDataExport.CalendarIcs(events), "BEGIN:VEVENT").Count);
+        CallLogPrinter.WritePdf(Path.Combine(dir, "calls.pdf"), calls, "Pixel 7", TrueTypeFont.FindSystemFont());
+        Assert.Equal((1, 0), Pdf(Path.Combine(dir, "calls.pdf")));
+
+        var groups = ContactDuplicates.Find(contacts);
+        Assert.Equal(["Alice Smith", "Robert Jones"], groups.Select(g => g.Title));
+        var linked = await client.LinkContactsAsync(groups.Select(g => (IReadOnlyList<long>)g.Contacts.SelectMany(c => c.RawIds).ToArray()).ToArray(), default);
+        Assert.Equal((2, 0), (linked.Added, linked.Failed));
+        Assert.Equal(4, (await client.ContactsAsync(default)).Count);
+    }
+
+    [Fact]
+    public async Task DeleteWindowGivesTheDefaultSmsAppBack()
+    {
+        var client = await ConnectAsync();
+        var window = await client.EnterDeleteWindowAsync(default);
+        Assert.Equal(TextsHelperClient.Package, DefaultSms);
+        Assert.True((await client.HelloAsync(default)).IsDefaultSms);
+        await window.DisposeAsync();
+        Assert.True(window.RestoredAutomatically);
+        Assert.Equal("com.google.android.apps.messaging", DefaultSms);
+
+        // A window left open is closed by the client's own disposal.
+        await client.EnterDeleteWindowAsync(default);
+        await client.DisposeAsync();
+        Assert.Equal("com.google.android.apps.messaging", DefaultSms);
+    }
+
+    [Fact]
+    public async Task PdfsPageTheirRowsAndKeepToTheDates()
+    {
+        var thread = new TextThread(1, ["+15551230001"], ["Ann"], 80, 1, 0, DateTimeOffset.Now, "");
+        var start = new DateTimeOffset(2024, 1, 1, 12, 0, 0, TimeSpan.Zero);
+        var messages = Enumerable.Range(0, 80).Select(i => new TextMessage
+        {
+            Kind = i == 79 ? "mms" : "sms", Id = i, ThreadId = 1, Box = i % 2 == 0 ? "sent" : "received", Address = "+15551230001",
+            Date = start.AddHours(i), Body = "Message " + i, Parts = i == 79 ? [new TextPart(9, "image/jpeg", "a.jpg", 1922)] : [],
+        }).ToArray();
+        var files = new Dictionary<long, string> { [9] = Path.Combine(dir, "a.jpg") };
+        File.Copy(Path.Combine(Stubs, "phone", "helper", "parts", "101"), files[9]);
+        var font = TrueTypeFont.FindSystemFont();
+        var all = Path.Combine(dir, "all.pdf");
+        await ConversationPrinter.WritePdfAsync(all, thread, messages, files, new PrintOptions(null, null, true, "", "Me"), null, font, default);
+        Assert.Equal((7, 1), Pdf(all));
+        // One day without pictures: a single page, the picture named only.
+        await ConversationPrinter.WritePdfAsync(all, thread, messages, files, new PrintOptions(start.AddDays(3), start.AddDays(4), false, "", "Me"), null, font, default);
+        Assert.Equal((1, 0), Pdf(all));
+
+        var calls = Enumerable.Range(0, 120).Select(i => new CallRecord(i, "+1555000" + i, "", start.AddHours(i), i, (CallType)(i % 7))).ToArray();
+        CallLogPrinter.WritePdf(all, calls, "", null);
+        Assert.Equal((3, 0), Pdf(all));
     }
 }
