@@ -30,6 +30,8 @@ public sealed class MainWindow : Window
     /// <summary>Pages in navigation order; AppSettings.LastPage is an index into this list.</summary>
     private static readonly (string Key, string Title, Func<MainWindow, Control> Create)[] PageList =
     [
+        ("card", "Memory card", m => new CardPage(m)),
+        ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
         ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
         ("tech", "Tech", m => new TechPage(m)),
