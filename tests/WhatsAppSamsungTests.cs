@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Reclaim.Core;
 using Xunit;
 
@@ -49,5 +52,33 @@ public class WhatsAppSamsungTests
         Assert.Equal([@"USB\VID_04E8&PID_685D\R58M12345", @"USB\VID_05E3&PID_0610\01100000"], devices.Select(d => d.InstanceId));
         Assert.Equal(["SAMSUNG USB", "USB2.0 Hub"], devices.Select(d => d.Name));
         Assert.True(SamsungUsbCheck.FromDevices(devices).HasDownloadCandidate);
+    }
+
+    /// <summary>A crypt15 backup: header length, header field 3 holding a 16-byte nonce in field 1, data, MD5 trailer.</summary>
+    static byte[] Crypt15()
+    {
+        byte[] body = [20, 0x1A, 18, 0x0A, 16, .. new byte[16], .. Encoding.ASCII.GetBytes("encrypted data")];
+        return [.. body, .. MD5.HashData(body)];
+    }
+
+    [Fact]
+    public async Task InspectorChecksHeaderTrailerAndName()
+    {
+        var dir = Directory.CreateTempSubdirectory("reclaim-wa-").FullName;
+        var good = Crypt15();
+        var bad = good.ToArray();
+        bad[^1] ^= 1;
+        foreach (var (name, bytes) in new[] { ("msgstore.db.crypt15", good), ("msgstore-2024-05-01.1.db.crypt15", bad), ("msgstore.db.crypt14", good), ("notes.db.crypt15", good) })
+            File.WriteAllBytes(Path.Combine(dir, name), bytes);
+        Task<WhatsAppBackupInspection> Inspect(string name) => WhatsAppBackupInspector.InspectAsync(Path.Combine(dir, name), default);
+
+        var ok = await Inspect("msgstore.db.crypt15");
+        Assert.Equal((good.Length, Convert.ToHexString(SHA256.HashData(good))), (ok.Bytes, ok.Sha256));
+        Assert.StartsWith("Recognized crypt15 header", ok.HeaderStatus);
+        Assert.StartsWith("MD5 trailer matches", ok.ChecksumStatus);
+        Assert.StartsWith("MD5 trailer not confirmed", (await Inspect("msgstore-2024-05-01.1.db.crypt15")).ChecksumStatus);
+        Assert.Equal("Filename and encrypted header disagree", (await Inspect("msgstore.db.crypt14")).HeaderStatus);
+        await Assert.ThrowsAsync<IOException>(() => Inspect("notes.db.crypt15"));
+        Directory.Delete(dir, true);
     }
 }
