@@ -4,6 +4,7 @@ using System.Text.Json;
 using Reclaim.Core;
 using Xunit;
 
+[Collection("RECLAIM_PHONE")]
 public class WhatsAppSamsungTests
 {
     [Fact]
@@ -79,6 +80,45 @@ public class WhatsAppSamsungTests
         Assert.StartsWith("MD5 trailer not confirmed", (await Inspect("msgstore-2024-05-01.1.db.crypt15")).ChecksumStatus);
         Assert.Equal("Filename and encrypted header disagree", (await Inspect("msgstore.db.crypt14")).HeaderStatus);
         await Assert.ThrowsAsync<IOException>(() => Inspect("notes.db.crypt15"));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task PreserveAsyncSavesVerifiesAndInspectsEachBackup()
+    {
+        var dir = Directory.CreateTempSubdirectory("reclaim-wa-").FullName;
+        var stubs = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
+        var phone = Path.Combine(dir, "phone");
+        const string personal = "sdcard/Android/media/com.whatsapp/WhatsApp/Databases/msgstore.db.crypt15";
+        const string business = "sdcard/Android/media/com.whatsapp.w4b/WhatsApp Business/Databases/msgstore-2024-05-01.1.db.crypt15";
+        foreach (var path in new[] { personal, business })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(phone, path))!);
+            File.WriteAllBytes(Path.Combine(phone, path), Crypt15());
+        }
+        File.WriteAllText(Path.Combine(phone, "phone.json"), """{"serial":"WA01","state":"device","props":{"ro.product.model":"Pixel 7"},"packages":{}}""");
+        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
+        var adb = new AdbService(Path.Combine(stubs, "stubs", "adb"));
+
+        var scan = await adb.CheckWhatsAppBackupsAsync("WA01", default);
+        Assert.Equal(["Business", "Personal"], scan.Backups.Select(b => b.Profile).Order());
+        var backups = scan.Backups.Append(WhatsAppBackup.FromPhonePath("/sdcard/WhatsApp/Databases/msgstore.db.crypt14")!).ToArray();
+        var service = new WhatsAppPreservationService(adb);
+        var report = await service.PreserveAsync("WA01", backups, Path.Combine(dir, "saved"), null, default);
+
+        Assert.Equal((2, 1, 0, false), (report.Verified, report.Failed, report.NotAttempted, report.Cancelled));
+        foreach (var e in report.Entries.Where(e => e.SavedAs is not null))
+        {
+            Assert.Equal(Crypt15(), File.ReadAllBytes(Path.Combine(report.Folder, e.SavedAs!)));
+            Assert.StartsWith("Recognized crypt15 header", e.Inspection!.HeaderStatus);
+        }
+        Assert.Null(report.Entries.Single(e => e.SavedAs is null).Inspection);
+        var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(report.Folder, "whatsapp-backup-report.json"))).RootElement;
+        Assert.Equal(2, json.GetProperty("Verified").GetInt32());
+
+        var stopped = await service.PreserveAsync("WA01", backups, Path.Combine(dir, "saved"), null, new CancellationToken(true));
+        Assert.Equal((true, 3), (stopped.Cancelled, stopped.NotAttempted));
         Directory.Delete(dir, true);
     }
 }
