@@ -36,6 +36,7 @@ public sealed class MainWindow : Window
         ("card", "Memory card", m => new CardPage(m)),
         ("space", "Free up space", m => new SpacePage(m)),
         ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
+        ("iphone", "iPhone", m => new IPhonePage(m)),
         ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
         ("tech", "Tech", m => new TechPage(m)),
