@@ -53,6 +53,10 @@ public sealed class AppSettings
     /// <summary>Show every removable drive when scanning a card, not only DCIM-bearing ones.</summary>
     public bool ShowAllCardDrives { get; set; }
 
+    /// <summary>Where phone backups go, and whether photos there are sorted into year/month folders.</summary>
+    public string? BackupFolder { get; set; }
+    public bool BackupSortByDate { get; set; }
+
     public List<TaskRecord> History { get; set; } = new();
     public string? AdbPath          { get; set; }
 

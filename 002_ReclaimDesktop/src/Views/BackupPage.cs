@@ -129,7 +129,7 @@ internal sealed class BackupPage : UserControl
                         Pad(lastLabel, 6),
                         Pad(Ui.Note("Contacts, calls, calendar and texts use Reclaim's small phone helper. "
                                   + "Your usual messaging app stays in charge; nothing on the phone is changed by a backup.", "#FFF6E5"), 12)),
-                        padding: 16),
+                        bottom: 16),
 
                     Ui.Card(Ui.Stack(
                         new DockPanel
@@ -152,7 +152,7 @@ internal sealed class BackupPage : UserControl
                                   + "3. Choose the backup here and put it on the new phone. "
                                   + "To put texts back, the phone asks once to let Reclaim's helper be the messaging "
                                   + "app for a moment; it hands it straight back.", "#EAF6F3"), 12)),
-                        padding: 0)),
+                        bottom: 0)),
         };
 
         // Fills both labels now. If the folder already holds a backup, this also preselects the
@@ -304,7 +304,7 @@ internal sealed class BackupPage : UserControl
             // the restore choice, even if another one was chosen before.
             ShowWhere();
             ShowBackup(report.Folder);
-        }, blocking: true);
+        }, showProgress: true);
     }
 
     /// <summary>Reads <paramref name="folder"/> as a backup and lists what is in it.</summary>
@@ -408,7 +408,7 @@ internal sealed class BackupPage : UserControl
             main.Status = (report.Cancelled ? "Stopped. " : "Done. ") + summary
                         + (report.Warnings.Count > 0 ? " " + report.Warnings[0] : "");
             main.RecordTask("Restored a backup", phone.Model, summary, folder);
-        }, blocking: true);
+        }, showProgress: true);
     }
 
     /// <summary>

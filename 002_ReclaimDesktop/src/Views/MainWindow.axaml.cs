@@ -32,6 +32,7 @@ public sealed class MainWindow : Window
     [
         ("card", "Memory card", m => new CardPage(m)),
         ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
+        ("backup", "Backup & restore", m => new BackupPage(m)),
         ("screen", "Broken screen", m => new ScreenPage(m)),
         ("samsung", "Broken Samsung", m => new SamsungPage(m)),
         ("tech", "Tech", m => new TechPage(m)),
