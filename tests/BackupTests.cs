@@ -6,7 +6,7 @@ namespace Reclaim.Tests;
 
 /// <summary>Phone backup and restore, as the Backup page runs them behind the licence check; phones are
 /// folders served by stubs/adb and stubs/phone-helper.</summary>
-[Collection("phone")]
+[Collection("RECLAIM_PHONE")]
 public sealed class BackupTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("backup").FullName;

@@ -5,7 +5,7 @@ using Xunit;
 namespace Reclaim.Tests;
 
 /// <summary>Runs stubs/adb on a phone folder laid out in a temp folder (RECLAIM_PHONE is process-wide, hence the collection).</summary>
-[Collection("phone")]
+[Collection("RECLAIM_PHONE")]
 public sealed class FilesTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("files").FullName;

@@ -7,7 +7,7 @@ namespace Reclaim.Tests;
 
 /// <summary>Photo clean-up and shrinking, on pictures and videos made here with ffmpeg; the phone is
 /// a folder served by stubs/adb and stubs/phone-helper.</summary>
-[Collection("phone")]
+[Collection("RECLAIM_PHONE")]
 public sealed class PhotosTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("photos").FullName;

@@ -7,7 +7,7 @@ using Xunit;
 namespace Reclaim.Tests;
 
 /// <summary>Texts, contacts, calls and calendar through the helper; the sample helper data is copied into a temp phone.</summary>
-[Collection("phone")]
+[Collection("RECLAIM_PHONE")]
 public sealed class TextsTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("texts").FullName;
