@@ -4,6 +4,8 @@ using System.Text.Json;
 using Reclaim.Core;
 using Xunit;
 
+namespace Reclaim.Tests;
+
 [Collection("RECLAIM_PHONE")]
 public class WhatsAppSamsungTests
 {
@@ -87,8 +89,6 @@ public class WhatsAppSamsungTests
     public async Task PreserveAsyncSavesVerifiesAndInspectsEachBackup()
     {
         var dir = Directory.CreateTempSubdirectory("reclaim-wa-").FullName;
-        var stubs = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
         var phone = Path.Combine(dir, "phone");
         const string personal = "sdcard/Android/media/com.whatsapp/WhatsApp/Databases/msgstore.db.crypt15";
         const string business = "sdcard/Android/media/com.whatsapp.w4b/WhatsApp Business/Databases/msgstore-2024-05-01.1.db.crypt15";
@@ -99,7 +99,7 @@ public class WhatsAppSamsungTests
         }
         File.WriteAllText(Path.Combine(phone, "phone.json"), """{"serial":"WA01","state":"device","props":{"ro.product.model":"Pixel 7"},"packages":{}}""");
         Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
-        var adb = new AdbService(Path.Combine(stubs, "stubs", "adb"));
+        var adb = new AdbService(Path.Combine(AdbServiceTests.Stubs, "adb"));
 
         var scan = await adb.CheckWhatsAppBackupsAsync("WA01", default);
         Assert.Equal(["Business", "Personal"], scan.Backups.Select(b => b.Profile).Order());
