@@ -188,5 +188,21 @@ public sealed class FilesTests : IDisposable
         Assert.Equal([("Camera", 5L), ("Downloads", 2L), ("Screenshots & screen recordings", 1L)], scan.Groups.Select(g => (g.Label, g.Bytes)));
         Assert.Equal(100, scan.Groups[0].Share);
         Assert.Contains(scan.Apps, a => a.Package == "com.whatsapp");
+
+        Put("phone/data/app/com.example.notes/base.apk", "apk");
+        await adb.ClearAppDataAsync(Serial, "com.whatsapp", default);
+        var saved = await adb.SaveAppInstallerAsync(Serial, "com.example.notes", saveTo, default);
+        await adb.UninstallAppAsync(Serial, "com.example.notes", default);
+        Assert.Equal("apk", File.ReadAllText(Assert.Single(saved)));
+        var apps = (await adb.CheckPhoneSpaceAsync(Serial, default)).Apps;
+        Assert.Equal(0, apps.Single(a => a.Package == "com.whatsapp").DataBytes);
+        Assert.DoesNotContain(apps, a => a.Package == "com.example.notes");
+    }
+
+    [Fact]
+    public async Task DeepScanReportsWhatThePhoneAllows()
+    {
+        var access = await adb.CheckRecoveryAccessAsync(Serial, default);
+        Assert.Equal(("2000", "file", "encrypted", false, false), (access.AdbUserId, access.EncryptionType, access.EncryptionState, access.StandardUserdataReadable, access.AnyMessageDirectoryReadable));
     }
 }
