@@ -115,7 +115,7 @@ public sealed class RecoveryService(AdbService adb)
                 progress?.Report(new ExportProgress(++done, files.Count, item.File.Name));
             }
         }
-        int savedCount = entries.Count(e => e.Error is null);
+        int savedCount = entries.Count(e => e.SavedAs.Length > 0);
         var report = new ExportReport(session, savedCount, entries.Count - savedCount, cancelled, entries);
         await File.WriteAllTextAsync(Path.Combine(session, "recovery-report.json"),
             JsonSerializer.Serialize(new { tool = "Syvalix Phone Reclaim", CreatedUtc = DateTimeOffset.UtcNow, source,
