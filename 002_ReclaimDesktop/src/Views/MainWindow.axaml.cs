@@ -35,6 +35,8 @@ public sealed class MainWindow : Window
         ("deep", "Deep scan", m => new DeepPage(m)),
         ("card", "Memory card", m => new CardPage(m)),
         ("space", "Free up space", m => new SpacePage(m)),
+        ("texts", "Texts", m => new TextsPage(m)),
+        ("contacts", "Contacts & calls", m => new ContactsPage(m)),
         ("whatsapp", "WhatsApp", m => new WhatsAppPage(m)),
         ("backup", "Backup & restore", m => new BackupPage(m)),
         ("iphone", "iPhone", m => new IPhonePage(m)),
