@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Reclaim.Tests;
 
-/// <summary>Runs stubs/adb on a phone folder laid out in a temp folder (RECLAIM_PHONE is process-wide, hence the collection).</summary>
+/// <summary>The Recover, Deleted items, Deep scan and Free up space jobs, and the rules under them; phone jobs run stubs/adb on a phone folder laid out in a temp folder.</summary>
 [Collection("RECLAIM_PHONE")]
 public sealed class FilesTests : IDisposable
 {
@@ -16,9 +16,7 @@ public sealed class FilesTests : IDisposable
 
     public FilesTests()
     {
-        var stubs = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(stubs, "stubs", "adb"))) stubs = Path.GetDirectoryName(stubs)!;
-        stubs = Path.Combine(stubs, "stubs");
+        var stubs = AdbServiceTests.Stubs;
         phone = Path.Combine(dir, "phone"); saveTo = Path.Combine(dir, "saved");
         Directory.CreateDirectory(phone);
         File.Copy(Path.Combine(stubs, "phone", "phone.json"), Path.Combine(phone, "phone.json"));
