@@ -23,6 +23,20 @@ public sealed class RecoveryService(AdbService adb)
         [.. Path.GetInvalidFileNameChars(), '<', '>', ':', '"', '|', '?', '*', '\\', '/'];
 
     /// <summary>
+    /// Makes this run's own folder below <paramref name="destination"/>: the prefix, a timestamp
+    /// and eight hex characters of a new GUID, so earlier copies are never mixed in.
+    /// </summary>
+    internal static string NewSessionFolder(string destination, string prefix)
+    {
+        destination = Path.GetFullPath(destination);
+        RejectLinks(destination);
+        Directory.CreateDirectory(destination);
+        var session = Path.Combine(destination, $"{prefix}-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
+        Directory.CreateDirectory(session);
+        return session;
+    }
+
+    /// <summary>
     /// Throws IOException when <paramref name="path"/> is a symbolic link or junction, so nothing is
     /// read or written through one. A path that does not exist yet passes.
     /// </summary>
@@ -60,12 +74,7 @@ public sealed class RecoveryService(AdbService adb)
         string destination, IProgress<ExportProgress>? progress, CancellationToken ct)
     {
         if (files.Count == 0) throw new ArgumentException("Choose at least one file.");
-        destination = Path.GetFullPath(destination);
-        RejectLinks(destination);
-        Directory.CreateDirectory(destination);
-        // A timestamp plus eight hex characters of a new GUID gives each run its own folder.
-        var session = Path.Combine(destination, $"Recovered-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
-        Directory.CreateDirectory(session);
+        var session = NewSessionFolder(destination, "Recovered");
         var entries = new List<ExportEntry>();
         var items = new List<PhoneCopyItem>();
         foreach (var file in files)

@@ -31,11 +31,7 @@ public sealed class WhatsAppPreservationService(AdbService adb)
         string serial, IReadOnlyList<WhatsAppBackup> backups, string destination,
         IProgress<ExportProgress>? progress, CancellationToken ct)
     {
-        destination = Path.GetFullPath(destination);
-        RecoveryService.RejectLinks(destination);
-        Directory.CreateDirectory(destination);
-        var session = Path.Combine(destination, $"WhatsApp-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
-        Directory.CreateDirectory(session);
+        var session = RecoveryService.NewSessionFolder(destination, "WhatsApp");
         var entries = new List<WhatsAppPreservationEntry>();
         bool cancelled = false;
         foreach (var backup in backups)
