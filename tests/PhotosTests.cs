@@ -79,7 +79,7 @@ public sealed class PhotosTests : IDisposable
         MakePictures(dir);
         var warnings = new List<string>();
         var chosen = AssertGroups(await PhotoCleanup.AnalyzeAsync(
-            await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(), dir, null!, warnings, default), PhotoCleanup.HashLocalAsync, null!, default));
+            await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(), dir, null, warnings, default), PhotoCleanup.HashLocalAsync, null, default));
 
         var (moved, review, errors) = await PhotoCleanup.MoveToReviewFolderAsync(dir, chosen, default);
         Assert.Equal((2, 0), (moved, errors.Count));
@@ -90,7 +90,7 @@ public sealed class PhotosTests : IDisposable
         var again = Path.Combine(dir, "again");
         MakePictures(again);
         var r = await PhotoCleanup.AnalyzeAsync(
-            await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(Path.Combine(dir, "none")), again, null!, warnings, default), PhotoCleanup.HashLocalAsync, null!, default);
+            await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(Path.Combine(dir, "none")), again, null, warnings, default), PhotoCleanup.HashLocalAsync, null, default);
         Assert.Single(r.Exact);
         Assert.Empty(r.Similar.Concat<object>(r.Blurry));
         Assert.NotEmpty(warnings);
@@ -107,7 +107,7 @@ public sealed class PhotosTests : IDisposable
             await helper.EnsureDataSupportAsync(default);
             var page = await helper.MediaAsync(0, 250, default);
             chosen = AssertGroups(await PhotoCleanup.AnalyzeAsync(page.Items.Select(PhotoCleanup.FromPhone).ToList(),
-                (p, c) => adb.HashPhoneFileAsync(serial, p.Path, c), null!, default));
+                (p, c) => adb.HashPhoneFileAsync(serial, p.Path, c), null, default));
         }
 
         var files = chosen.Select(p => new RecoverableFile { SourcePath = p.Path, RelativePath = p.Path[8..], Size = p.Size, Modified = p.Date }).ToArray();

@@ -69,7 +69,7 @@ public static class PhotoCleanup
     public static async Task<PhotoCleanupResult> AnalyzeAsync(
         IReadOnlyList<PhotoInfo> photos,
         Func<PhotoInfo, CancellationToken, Task<string>> confirmHash,
-        IProgress<ExportProgress> progress,
+        IProgress<ExportProgress>? progress,
         CancellationToken ct)
     {
         var warnings = new List<string>();
@@ -233,7 +233,7 @@ public static class PhotoCleanup
     /// both come from small decodes in parallel. A damaged file is skipped.
     /// </summary>
     public static async Task<IReadOnlyList<PhotoInfo>> MeasureFolderAsync(FfmpegTool ffmpeg, string folder,
-        IProgress<ExportProgress> progress, List<string> warnings, CancellationToken ct)
+        IProgress<ExportProgress>? progress, List<string> warnings, CancellationToken ct)
     {
         // The walk recurses and skips inaccessible folders, system files and reparse points, so
         // linked folders are not followed. Extensions are matched case-insensitively.
