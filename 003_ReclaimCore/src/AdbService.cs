@@ -60,7 +60,8 @@ public sealed partial class AdbService
     /// <summary>scrcpy on PATH, beside the app or in the usual Homebrew folders; null when absent.</summary>
     public static string? FindScrcpy() => Locate("scrcpy", [AppContext.BaseDirectory, "/opt/homebrew/bin", "/usr/local/bin"]);
 
-    static string? Locate(string tool, IEnumerable<string> more)
+    /// <summary>A program on PATH, else in one of <paramref name="more"/>; null when absent.</summary>
+    internal static string? Locate(string tool, IEnumerable<string> more)
         => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).Concat(more)
             .Select(d => Path.Combine(d, OperatingSystem.IsWindows() ? tool + ".exe" : tool)).FirstOrDefault(File.Exists);
 
@@ -76,8 +77,10 @@ public sealed partial class AdbService
     {
         var r = await RunAsync(ct, "devices", "-l").ConfigureAwait(false);
         Check(r, "adb couldn't list the phones");
-        // "SERIAL<tab>device usb:1-1 product:x model:Pixel_7 device:y"; an unauthorized phone has no model.
-        return r.Lines.Where(l => l.Contains('\t')).Select(l =>
+        // "SERIAL   device usb:1-1 product:x model:Pixel_7 device:y" (the serial padded with spaces);
+        // an unauthorized phone has no model.
+        return r.Lines.Where(l => !l.StartsWith("List of devices", StringComparison.Ordinal)
+            && l.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries).Length > 1).Select(l =>
         {
             var words = l.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
             var model = words.FirstOrDefault(w => w.StartsWith("model:", StringComparison.Ordinal))?[6..].Replace('_', ' ');

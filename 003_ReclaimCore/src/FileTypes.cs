@@ -19,7 +19,7 @@ public static class FileTypes
             : Audio.Contains(ext) ? FileKind.Audio : Documents.Contains(ext) ? FileKind.Document : FileKind.Other;
     }
 
-    /// <summary>1000 gives "1000 bytes", 1536 gives "1.5 KB", 12 GiB gives "12 GB".</summary>
+    /// <summary>1000 gives "1,000 bytes", 1536 gives "1.5 KB", 12 GiB gives "12 GB".</summary>
     public static string FormatSize(long bytes)
     {
         if (bytes < 1024) return $"{bytes:N0} bytes";

@@ -16,7 +16,7 @@ public sealed class IPhoneService
     private static readonly string[] Tools = ["idevice_id", "ideviceinfo", "idevicepair", "ifuse"];
 
     /// <summary>True when every libimobiledevice tool this service runs is on the PATH.</summary>
-    public bool ToolsAvailable => Tools.All(t => FindOnPath(t) is not null);
+    public bool ToolsAvailable => Tools.All(t => AdbService.Locate(t, []) is not null);
 
     /// <summary>The connected iPhones. An unpaired one is listed too, with what it tells before Trust is tapped.</summary>
     public async Task<IReadOnlyList<IPhoneDevice>> ListDevicesAsync(CancellationToken ct = default)
@@ -100,14 +100,9 @@ public sealed class IPhoneService
         return values;
     }
 
-    private static string? FindOnPath(string tool) =>
-        (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(dir => Path.Combine(dir, OperatingSystem.IsWindows() ? tool + ".exe" : tool))
-            .FirstOrDefault(File.Exists);
-
     private static async Task<(int Exit, string Output, string Error)> RunAsync(string tool, CancellationToken ct, params string[] args)
     {
-        var start = new ProcessStartInfo(FindOnPath(tool) ?? tool) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
+        var start = new ProcessStartInfo(AdbService.Locate(tool, []) ?? tool) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         foreach (string arg in args) start.ArgumentList.Add(arg);
         Process process;
         try

@@ -422,7 +422,7 @@ public sealed class PhoneCopier(AdbService adb)
         }
     }
 
-    private static async Task<string> HashFileAsync(string path, CancellationToken ct)
+    internal static async Task<string> HashFileAsync(string path, CancellationToken ct)
     {
         // Uses a 1 MiB buffer with sequential, asynchronous reads.
         await using var stream = new FileStream(

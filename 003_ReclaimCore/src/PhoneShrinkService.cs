@@ -7,7 +7,6 @@
  * Only MP4-family videos (H.264 and AAC again) and JPEG photos are taken, so the name still fits.
  */
 using System.ComponentModel;
-using System.Security.Cryptography;
 
 namespace Reclaim.Core;
 
@@ -46,10 +45,7 @@ public sealed class PhoneShrinkService(AdbService adb, FfmpegTool ffmpeg)
     {
         if (files.Count == 0) throw new ArgumentException("Choose at least one file.");
         foreach (var file in files) AdbService.ValidateSharedPath(file.SourcePath);
-        destination = Path.GetFullPath(destination);
-        RecoveryService.RejectLinks(destination);
-        var session = Path.Combine(destination, $"Shrink-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
-        Directory.CreateDirectory(session);
+        var session = RecoveryService.NewSessionFolder(destination, "Shrink");
         quality = Math.Clamp(quality, 0, 2);
         var entries = new List<ShrinkEntry>();
         var cancelled = false;
@@ -124,9 +120,7 @@ public sealed class PhoneShrinkService(AdbService adb, FfmpegTool ffmpeg)
         try
         {
             await adb.PushAsync(serial, local, temp, ct).ConfigureAwait(false);
-            string expected;
-            await using (var stream = File.OpenRead(local))
-                expected = Convert.ToHexString(await SHA256.HashDataAsync(stream, CancellationToken.None).ConfigureAwait(false));
+            var expected = await PhoneCopier.HashFileAsync(local, CancellationToken.None).ConfigureAwait(false);
             if (await adb.HashPhoneFileAsync(serial, temp, CancellationToken.None).ConfigureAwait(false) != expected)
                 throw new IOException("The smaller copy didn't arrive on the phone intact, so the original was kept.");
             if (file.Modified is { } date)

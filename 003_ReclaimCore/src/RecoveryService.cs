@@ -161,9 +161,7 @@ public sealed class RecoveryService(AdbService adb)
                 }
                 sourceHash = Convert.ToHexString(hasher.GetHashAndReset());
             }
-            string copyHash;
-            await using (var written = File.OpenRead(temp))
-                copyHash = Convert.ToHexString(await SHA256.HashDataAsync(written, ct).ConfigureAwait(false));
+            var copyHash = await PhoneCopier.HashFileAsync(temp, ct).ConfigureAwait(false);
             if (copyHash != sourceHash)
                 throw new IOException("The copy did not match the original file. It was not saved.");
             var target = PhoneCopier.UniqueTarget(item.Target);

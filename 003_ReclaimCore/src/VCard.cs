@@ -71,7 +71,7 @@ public static class VCard
                 card = null;
                 continue;
             }
-            // TYPE=cell,voice, TYPE=cell;TYPE=voice and 2.1's bare ;CELL;VOICE all give "cell,voice".
+            // TYPE=cell,voice, TYPE=cell;TYPE=voice and 2.1's bare ;CELL;VOICE give "cell,voice" or "CELL,VOICE", as written.
             var types = new List<string>();
             foreach (var parameter in head.Skip(1))
             {

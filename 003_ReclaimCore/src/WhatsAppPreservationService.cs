@@ -5,7 +5,6 @@
  * agree, then inspected locally. The backups stay encrypted and nothing on the phone changes. A
  * JSON report is written into the session folder at the end, also after a cancel.
  */
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Reclaim.Core;
@@ -46,15 +45,17 @@ public sealed class WhatsAppPreservationService(AdbService adb)
             {
                 string before = await adb.HashPhoneFileAsync(serial, backup.RemotePath, ct).ConfigureAwait(false);
                 await adb.PullAsync(serial, backup.RemotePath, partial, ct).ConfigureAwait(false);
-                string copy;
-                await using (var input = File.OpenRead(partial))
-                    copy = Convert.ToHexString(await SHA256.HashDataAsync(input, ct).ConfigureAwait(false));
+                string copy = await PhoneCopier.HashFileAsync(partial, ct).ConfigureAwait(false);
                 string after = await adb.HashPhoneFileAsync(serial, backup.RemotePath, ct).ConfigureAwait(false);
                 if (before != after) throw new IOException("The backup changed on the phone while it was being copied.");
                 if (copy != before) throw new IOException("The copy doesn't match the backup on the phone.");
                 File.Move(partial, target);
+                // The copy is saved and verified by now, so a failed or stopped inspection only leaves it uninspected.
+                WhatsAppBackupInspection? inspection = null;
+                try { inspection = await WhatsAppBackupInspector.InspectAsync(target, ct).ConfigureAwait(false); }
+                catch (Exception ex) when (ex is IOException or OperationCanceledException) { }
                 entries.Add(new(backup.RemotePath, Path.GetRelativePath(session, target), "Copied and verified",
-                    new FileInfo(target).Length, copy, null, await WhatsAppBackupInspector.InspectAsync(target, ct).ConfigureAwait(false)));
+                    new FileInfo(target).Length, copy, null, inspection));
             }
             catch (OperationCanceledException) { cancelled = true; break; }
             catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)
