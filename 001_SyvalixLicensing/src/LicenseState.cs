@@ -12,7 +12,7 @@ public enum LicenseState
     Active,
     /// <summary>Signed but past its expiry.</summary>
     Expired,
-    /// <summary>Server says the license is no longer active.</summary>
+    /// <summary>Server says the license is no longer active (revoked, refunded or superseded).</summary>
     Revoked,
     /// <summary>License exists but is tied to a different computer.</summary>
     WrongMachine,

@@ -95,7 +95,7 @@ public sealed class PhoneBackupService(AdbService adb)
         if (file.Name.StartsWith(".reclaim-", StringComparison.Ordinal) ||
             file.Name.StartsWith(".pending-", StringComparison.Ordinal) ||
             file.Name == ".nomedia") return false;
-        // Everything keeps any kind that passed the exclusions above; any other scope keeps only
+        // AllPhoneStorage keeps any kind that passed the exclusions above; any other scope keeps only
         // images and videos.
         return scope == BackupFileScope.AllPhoneStorage || file.Kind is FileKind.Photo or FileKind.Video;
     }

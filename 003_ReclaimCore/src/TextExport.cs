@@ -1,12 +1,11 @@
 /*
- * Turns the helper's JSON into conversation and message records, then exports chosen conversations
- * into a fresh session folder under the destination. For each conversation, ExportAsync takes the
- * supplied messages or fetches them through the helper, then filters them by the print options'
- * dates. It then downloads and checks each attachment before writing the HTML page, the optional
- * PDF and the JSON copy, all pointing at the saved files through the part-id-to-path map. Counters
- * and warnings build up across conversations and end in a texts-report.json and the returned
- * report. Cancellation stops the loops, but the current conversation's page and JSON are still
- * written.
+ * Exports chosen conversations into a fresh session folder under the destination. For each
+ * conversation, ExportAsync takes the supplied messages or fetches them through the helper, then
+ * filters them by the print options' dates. It then downloads and checks each attachment before
+ * writing the HTML page, the optional PDF and the JSON copy, all pointing at the saved files through
+ * the part-id-to-path map. Counters and warnings build up across conversations and end in a
+ * texts-report.json and the returned report. Cancellation stops the loops, but the current
+ * conversation's page and JSON are still written.
  */
 using System.Net;
 using System.Security.Cryptography;
@@ -15,13 +14,16 @@ using System.Text.Json;
 
 namespace Reclaim.Core;
 
-/// <summary>The outcome of a text export.</summary>
+/// <summary>
+/// The outcome of a text export. Folder is the dated session folder, and the counts cover only
+/// conversations whose files were written.
+/// </summary>
 public sealed record TextExportReport(string Folder, int Conversations, int Messages,
     int Attachments, long AttachmentBytes, bool Cancelled, IReadOnlyList<string> Warnings);
 
 /// <summary>
 /// Writes conversations, attachments, and a static page. Nothing is sent or
-/// changed on the phone.
+/// changed on the phone. Attachments are kept only when they match the checksum reported by the phone.
 /// </summary>
 public sealed class TextExportService
 {
@@ -121,6 +123,8 @@ public sealed class TextExportService
                         {
                             actual.Dispose();
                         }
+                        // The attachments folder is created only when there is something to store,
+                        // so text-only threads get no empty folder.
                         Directory.CreateDirectory(mediaDir);
                         // The name comes from the message time and the running attachment count.
                         // UniquePath still guards against an existing file, and the name is passed
@@ -180,6 +184,7 @@ public sealed class TextExportService
                     Messages = messages.Select(m => ToJson(m, saved, threadDir))
                 }, Indented), CancellationToken.None).ConfigureAwait(false);
 
+            // The counts advance only after both files are written.
             conversations++;
             messageCount += messages.Count;
             // The index entry records the folder name relative to the session, matching the folder

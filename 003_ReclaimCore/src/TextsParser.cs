@@ -1,12 +1,5 @@
 /*
- * Turns the helper's JSON into conversation and message records, then exports chosen conversations
- * into a fresh session folder under the destination. For each conversation, ExportAsync takes the
- * supplied messages or fetches them through the helper, then filters them by the print options'
- * dates. It then downloads and checks each attachment before writing the HTML page, the optional
- * PDF and the JSON copy, all pointing at the saved files through the part-id-to-path map. Counters
- * and warnings build up across conversations and end in a texts-report.json and the returned
- * report. Cancellation stops the loops, but the current conversation's page and JSON are still
- * written.
+ * Turns the helper's JSON into conversation and message records.
  */
 using System;
 using System.Collections.Generic;

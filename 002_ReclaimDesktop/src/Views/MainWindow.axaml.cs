@@ -64,6 +64,10 @@ public sealed class MainWindow : Window
     /// <summary>The helper connection the last ConnectHelperAsync made; shared by every page until disconnected.</summary>
     public TextsHelperClient? Helper { get; private set; }
     private string? helperSerial;
+    /// <summary>
+    /// The helper package ships in a "helper" folder beside the program; connecting refuses to
+    /// start without it.
+    /// </summary>
     private static string HelperApk => Path.Combine(AppContext.BaseDirectory, "helper", "reclaim-helper.apk");
     public string Status { get => status.Text ?? ""; set => status.Text = value; }
     public bool IsIdle => running is null;
@@ -132,6 +136,7 @@ public sealed class MainWindow : Window
         Status = "Ready.";
         Closing += (_, _) =>
         {
+            running?.Cancel();
             SaveWindow();
             // The helper may hold the default-SMS role, so it is stopped before the app goes.
             DisconnectHelperAsync().GetAwaiter().GetResult();
@@ -146,6 +151,7 @@ public sealed class MainWindow : Window
         if (key == "tech" || !pages.TryGetValue(key, out var page)) pages[key] = page = create(this);
         host.Content = page;
         Settings.LastPage = index;
+        Settings.Save();
     }
 
     public void Navigate(string pageKey) => nav.SelectedIndex = Array.FindIndex(PageList, p => p.Key == pageKey);
@@ -181,7 +187,7 @@ public sealed class MainWindow : Window
                 Directory.CreateDirectory(AppSettings.LogFolder);
                 File.AppendAllText(Path.Combine(AppSettings.LogFolder, "errors.log"), $"{DateTimeOffset.Now:u} {e}\n");
             }
-            catch (IOException) { }
+            catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
         }
         finally
         {
@@ -251,8 +257,12 @@ public sealed class MainWindow : Window
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             { Title = title, SuggestedFileName = suggestedFileName, DefaultExtension = "json" });
         if (file?.TryGetLocalPath() is not { } path) return;
-        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
-        Status = "Saved " + path;
+        try
+        {
+            await File.WriteAllTextAsync(path, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
+            Status = "Saved " + path;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Status = e.Message; }
     }
 
     /// <summary>Opens an address or a folder with the system's handler; nothing happens where there is none.</summary>
@@ -289,7 +299,7 @@ public sealed class MainWindow : Window
             return false;
         }
         try { await license.RegisterPhoneAsync(device.Serial, device.Model, CancellationToken.None); }
-        catch (LicenseException e)
+        catch (Exception e) when (e is LicenseException or IOException or UnauthorizedAccessException)
         {
             Status = e.Message;
             return false;

@@ -12,6 +12,7 @@ using Reclaim.Core;
 
 namespace Reclaim.Desktop.Views;
 
+/// <summary>Device / ADB status and activity notes.</summary>
 internal sealed class TechPage : UserControl
 {
     public TechPage(MainWindow main)

@@ -53,7 +53,7 @@ internal sealed class TextsPage : UserControl
     /// </summary>
     private TextsHelperClient? helper;
     private string? serial;
-    private string deviceName = "";
+    private string? deviceName = "";
     /// <summary>
     /// Assigned only after MessagesAsync returns, so if loading fails, the previously opened
     /// conversation stays the target of save and delete.
