@@ -13,9 +13,8 @@ public sealed class PhoneCollection { }
 [Collection("RECLAIM_PHONE")]
 public sealed class AdbServiceTests : IDisposable
 {
-    internal static readonly string Stubs = FindStubs();
     readonly string phone = Directory.CreateTempSubdirectory("reclaim-phone-").FullName;
-    readonly AdbService adb = new(Path.Combine(Stubs, "adb"));
+    readonly AdbService adb = new(Path.Combine(Phones.Stubs, "adb"));
     const string S = "TEST01";
 
     public AdbServiceTests()
@@ -27,13 +26,6 @@ public sealed class AdbServiceTests : IDisposable
     }
 
     public void Dispose() => Directory.Delete(phone, true);
-
-    static string FindStubs()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "stubs", "adb"))) return Path.Combine(d.FullName, "stubs");
-        throw new DirectoryNotFoundException("stubs/adb");
-    }
 
     void Phone(string state) => Write("phone.json",
         $$$"""{"serial":"{{{S}}}","state":"{{{state}}}","props":{"ro.product.model":"Pixel 7"},"storage":{"total":9000000},"packages":{}}""");

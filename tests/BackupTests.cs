@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Reclaim.Core;
 using Xunit;
+using static Reclaim.Tests.Phones;
 
 namespace Reclaim.Tests;
 
@@ -10,19 +11,8 @@ namespace Reclaim.Tests;
 public sealed class BackupTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("backup").FullName;
-    readonly string stubs;
-    readonly AdbService adb;
+    AdbService adb = null!;
     public void Dispose() => Directory.Delete(dir, true);
-
-    public BackupTests()
-    {
-        stubs = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
-        stubs = Path.Combine(stubs, "stubs");
-        adb = new AdbService(Path.Combine(stubs, "adb"));
-    }
-
-    const string Serial = "2B161FDH2004RX";
 
     /// <summary>A phone folder with the sample phone.json and the given files under sdcard/ and helper/.</summary>
     string Phone(string name, params (string Path, string Text)[] files)
@@ -33,12 +23,9 @@ public sealed class BackupTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(phone, p))!);
             File.WriteAllText(Path.Combine(phone, p), text.Replace('\'', '"'));
         }
-        File.Copy(Path.Combine(stubs, "phone", "phone.json"), Path.Combine(phone, "phone.json"));
-        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
+        adb = SamplePhone(phone);
         return phone;
     }
-
-    Task<TextsHelperClient> Helper() => TextsHelperClient.StartAsync(adb, Serial, Path.Combine(stubs, "reclaim-helper.apk"), default);
 
     [Fact]
     public async Task BackupTwiceThenRestoreOntoAnotherPhoneWithoutOverwriting()
@@ -54,7 +41,7 @@ public sealed class BackupTests : IDisposable
         var all = new BackupOptions(BackupParts.Files | BackupParts.Contacts | BackupParts.CallHistory | BackupParts.Calendar | BackupParts.Texts,
             BackupFileScope.AllPhoneStorage);
         BackupReport r;
-        await using (var helper = await Helper())
+        await using (var helper = await StartHelper(adb))
         {
             await helper.EnsureDataSupportAsync(default);
             r = await new PhoneBackupService(adb).BackupAsync(new BackupSources(Serial, "Pixel 7", helper, helper), root, all, null, default);
@@ -84,7 +71,7 @@ public sealed class BackupTests : IDisposable
         // The new phone already has its own doc.pdf: it stays, and the backup's copy takes another name.
         var fresh = Phone("new", ("sdcard/Download/doc.pdf", "mine"));
         RestoreReport rr;
-        await using (var helper = await Helper())
+        await using (var helper = await StartHelper(adb))
         {
             await helper.EnsureDataSupportAsync(default);
             rr = await new PhoneRestoreService(adb).RestoreAsync(Serial, r.Folder,

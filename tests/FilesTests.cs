@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Reclaim.Core;
 using Xunit;
+using static Reclaim.Tests.Phones;
 
 namespace Reclaim.Tests;
 
@@ -11,17 +12,12 @@ public sealed class FilesTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("files").FullName;
     readonly string phone, saveTo;
     readonly AdbService adb;
-    const string Serial = "2B161FDH2004RX";
     public void Dispose() => Directory.Delete(dir, true);
 
     public FilesTests()
     {
-        var stubs = AdbServiceTests.Stubs;
         phone = Path.Combine(dir, "phone"); saveTo = Path.Combine(dir, "saved");
-        Directory.CreateDirectory(phone);
-        File.Copy(Path.Combine(stubs, "phone", "phone.json"), Path.Combine(phone, "phone.json"));
-        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
-        adb = new AdbService(Path.Combine(stubs, "adb"));
+        adb = SamplePhone(phone);
     }
 
     string OnPhone(string relative, string text = "photo") => Put(Path.Combine("phone", "sdcard", relative), text);
@@ -145,15 +141,13 @@ public sealed class FilesTests : IDisposable
     [Fact]
     public async Task PhoneCopierKeepsAndReportsAFileThatNeverMatches()
     {
+        // moving.jpg links to the reading process's own status, so every hash and pull on the phone reads other bytes.
         OnPhone("DCIM/steady.jpg", "steady");
-        var moving = OnPhone("DCIM/moving.jpg");
-        using var stop = new CancellationTokenSource();
-        var writer = Task.Run(() => { for (int i = 0; !stop.IsCancellationRequested; i++) { File.WriteAllText(moving + ".new", $"{i}"); File.Move(moving + ".new", moving, true); Thread.Sleep(2); } });
+        var moving = File.CreateSymbolicLink(Path.Combine(phone, "sdcard/DCIM/moving.jpg"), "/proc/self/stat").FullName;
         var files = (await adb.ScanAsync(Serial)).Files;
         var outcomes = new List<PhoneCopyOutcome>();
         var result = await new PhoneCopier(adb) { DeleteAfterVerify = true }.CopyAsync(Serial,
             files.Select(f => new PhoneCopyItem(f, Path.Combine(saveTo, f.Name))).ToArray(), saveTo, outcomes.Add, default);
-        stop.Cancel(); await writer;
         Assert.False(result.Cancelled);
         var steady = outcomes.Single(o => o.Item.File.Name == "steady.jpg");
         Assert.True(steady.VerifiedWithPhone && steady.Deleted);

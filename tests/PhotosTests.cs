@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using Reclaim.Core;
 using Xunit;
+using static Reclaim.Tests.Phones;
 
 namespace Reclaim.Tests;
 
@@ -46,20 +47,6 @@ public sealed class PhotosTests : IDisposable
         return r.Exact.Concat(r.Similar).SelectMany(g => g.Photos).Where(p => p.IsSelected).ToList();
     }
 
-    /// <summary>A phone folder with the sample phone's phone.json, and adb pointed at it.</summary>
-    (AdbService Adb, string Serial, string Phone, string Stubs) MakePhone()
-    {
-        var stubs = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
-        stubs = Path.Combine(stubs, "stubs");
-        var phone = Path.Combine(dir, "phone");
-        Directory.CreateDirectory(phone);
-        File.Copy(Path.Combine(stubs, "phone", "phone.json"), Path.Combine(phone, "phone.json"));
-        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
-        var serial = JsonDocument.Parse(File.ReadAllText(Path.Combine(phone, "phone.json"))).RootElement.GetProperty("serial").GetString()!;
-        return (new AdbService(Path.Combine(stubs, "adb")), serial, phone, stubs);
-    }
-
     [Fact]
     public void ImageMathOnKnownPixels()
     {
@@ -99,19 +86,20 @@ public sealed class PhotosTests : IDisposable
     [Fact]
     public async Task PhoneCheckFindsTheSameGroupsThenCopyAndDeleteRemovesTheTicked()
     {
-        var (adb, serial, phone, stubs) = MakePhone();
+        var phone = Path.Combine(dir, "phone");
+        var adb = SamplePhone(phone);
         MakePictures(Path.Combine(phone, "sdcard", "DCIM"));
         List<PhotoInfo> chosen;
-        await using (var helper = await TextsHelperClient.StartAsync(adb, serial, Path.Combine(stubs, "reclaim-helper.apk"), default))
+        await using (var helper = await StartHelper(adb))
         {
             await helper.EnsureDataSupportAsync(default);
             var page = await helper.MediaAsync(0, 250, default);
             chosen = AssertGroups(await PhotoCleanup.AnalyzeAsync(page.Items.Select(PhotoCleanup.FromPhone).ToList(),
-                (p, c) => adb.HashPhoneFileAsync(serial, p.Path, c), null, default));
+                (p, c) => adb.HashPhoneFileAsync(Serial, p.Path, c), null, default));
         }
 
         var files = chosen.Select(p => new RecoverableFile { SourcePath = p.Path, RelativePath = p.Path[8..], Size = p.Size, Modified = p.Date }).ToArray();
-        var report = await new PhoneSpaceService(adb).CopyToComputerAsync(serial, files, dir, deleteFromPhone: true, null, default);
+        var report = await new PhoneSpaceService(adb).CopyToComputerAsync(Serial, files, dir, deleteFromPhone: true, null, default);
         Assert.Equal(2, report.Deleted);
         Assert.All(chosen, p => Assert.False(File.Exists(Path.Combine(phone, p.Path[1..]))));
         Assert.All(files, f => Assert.True(File.Exists(Path.Combine(report.Folder, f.RelativePath))));
@@ -120,7 +108,8 @@ public sealed class PhotosTests : IDisposable
     [Fact]
     public async Task ShrinkKeepsOriginalsAndPutsSmallerCopiesBackWithTheirDates()
     {
-        var (adb, serial, phone, _) = MakePhone();
+        var phone = Path.Combine(dir, "phone");
+        var adb = SamplePhone(phone);
         var camera = Path.Combine(phone, "sdcard", "DCIM", "Camera");
         Ffmpeg(Path.Combine(camera, "VID_1.mp4"), "-f", "lavfi", "-i", "testsrc2=s=320x240:d=2", "-f", "lavfi", "-i", "sine=d=2", "-c:v", "libx264", "-qp", "0", "-shortest");
         // A low-quality JPEG would not get 10% smaller, so it is kept as it is.
@@ -129,8 +118,8 @@ public sealed class PhotosTests : IDisposable
         var originals = Directory.GetFiles(camera).ToDictionary(Path.GetFileName, File.ReadAllBytes);
         foreach (var f in Directory.GetFiles(camera)) File.SetLastWriteTimeUtc(f, date);
 
-        var files = (await adb.CheckPhoneSpaceAsync(serial, default)).Files.Where(PhoneShrinkService.CanShrink).ToArray();
-        var report = await new PhoneShrinkService(adb, new FfmpegTool()).ShrinkAsync(serial, files, dir, 1, null, default);
+        var files = (await adb.CheckPhoneSpaceAsync(Serial, default)).Files.Where(PhoneShrinkService.CanShrink).ToArray();
+        var report = await new PhoneShrinkService(adb, new FfmpegTool()).ShrinkAsync(Serial, files, dir, 1, null, default);
 
         Assert.Equal(2, files.Length);
         Assert.Equal((1, 1), (report.Shrunk, report.Kept));

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Reclaim.Core;
 using Xunit;
+using static Reclaim.Tests.Phones;
 
 namespace Reclaim.Tests;
 
@@ -15,21 +16,17 @@ public sealed class TextsTests : IDisposable
 
     static JsonElement Json(string s) => JsonDocument.Parse(s.Replace('\'', '"')).RootElement;
 
-    static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
     string PhoneJson => Path.Combine(dir, "phone", "phone.json");
     string DefaultSms => JsonDocument.Parse(File.ReadAllText(PhoneJson)).RootElement.GetProperty("defaultSms").GetString()!;
 
     /// <summary>A phone with the sample phone.json and helper data, and a helper started on it.</summary>
-    async Task<TextsHelperClient> ConnectAsync()
+    Task<TextsHelperClient> ConnectAsync()
     {
         var phone = Path.Combine(dir, "phone");
         Directory.CreateDirectory(Path.Combine(phone, "helper", "parts"));
-        File.Copy(Path.Combine(Stubs, "phone", "phone.json"), PhoneJson);
         foreach (var f in Directory.GetFiles(Path.Combine(Stubs, "phone", "helper"), "*", SearchOption.AllDirectories))
             File.Copy(f, Path.Combine(phone, "helper", Path.GetRelativePath(Path.Combine(Stubs, "phone", "helper"), f)));
-        Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
-        var serial = JsonDocument.Parse(File.ReadAllText(PhoneJson)).RootElement.GetProperty("serial").GetString()!;
-        return await TextsHelperClient.StartAsync(new AdbService(Path.Combine(Stubs, "adb")), serial, Path.Combine(Stubs, "reclaim-helper.apk"), default);
+        return StartHelper(SamplePhone(phone));
     }
 
     /// <summary>Checks the cross-reference table against the objects and returns the page and image counts.</summary>
@@ -189,7 +186,7 @@ public sealed class TextsTests : IDisposable
     [Fact]
     public async Task DeleteWindowGivesTheDefaultSmsAppBack()
     {
-        var client = await ConnectAsync();
+        await using var client = await ConnectAsync();
         var window = await client.EnterDeleteWindowAsync(default);
         Assert.Equal(TextsHelperClient.Package, DefaultSms);
         Assert.True((await client.HelloAsync(default)).IsDefaultSms);

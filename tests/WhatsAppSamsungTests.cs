@@ -7,8 +7,11 @@ using Xunit;
 namespace Reclaim.Tests;
 
 [Collection("RECLAIM_PHONE")]
-public class WhatsAppSamsungTests
+public sealed class WhatsAppSamsungTests : IDisposable
 {
+    readonly string dir = Directory.CreateTempSubdirectory("reclaim-wa-").FullName;
+    public void Dispose() => Directory.Delete(dir, true);
+
     [Fact]
     public void SamsungUsbCheckFindsDownloadModeAndDriverProblems()
     {
@@ -67,7 +70,6 @@ public class WhatsAppSamsungTests
     [Fact]
     public async Task InspectorChecksHeaderTrailerAndName()
     {
-        var dir = Directory.CreateTempSubdirectory("reclaim-wa-").FullName;
         var good = Crypt15();
         var bad = good.ToArray();
         bad[^1] ^= 1;
@@ -82,13 +84,11 @@ public class WhatsAppSamsungTests
         Assert.StartsWith("MD5 trailer not confirmed", (await Inspect("msgstore-2024-05-01.1.db.crypt15")).ChecksumStatus);
         Assert.Equal("Filename and encrypted header disagree", (await Inspect("msgstore.db.crypt14")).HeaderStatus);
         await Assert.ThrowsAsync<IOException>(() => Inspect("notes.db.crypt15"));
-        Directory.Delete(dir, true);
     }
 
     [Fact]
     public async Task PreserveAsyncSavesVerifiesAndInspectsEachBackup()
     {
-        var dir = Directory.CreateTempSubdirectory("reclaim-wa-").FullName;
         var phone = Path.Combine(dir, "phone");
         const string personal = "sdcard/Android/media/com.whatsapp/WhatsApp/Databases/msgstore.db.crypt15";
         const string business = "sdcard/Android/media/com.whatsapp.w4b/WhatsApp Business/Databases/msgstore-2024-05-01.1.db.crypt15";
@@ -99,7 +99,7 @@ public class WhatsAppSamsungTests
         }
         File.WriteAllText(Path.Combine(phone, "phone.json"), """{"serial":"WA01","state":"device","props":{"ro.product.model":"Pixel 7"},"packages":{}}""");
         Environment.SetEnvironmentVariable("RECLAIM_PHONE", phone);
-        var adb = new AdbService(Path.Combine(AdbServiceTests.Stubs, "adb"));
+        var adb = new AdbService(Path.Combine(Phones.Stubs, "adb"));
 
         var scan = await adb.CheckWhatsAppBackupsAsync("WA01", default);
         Assert.Equal(["Business", "Personal"], scan.Backups.Select(b => b.Profile).Order());
@@ -119,6 +119,5 @@ public class WhatsAppSamsungTests
 
         var stopped = await service.PreserveAsync("WA01", backups, Path.Combine(dir, "saved"), null, new CancellationToken(true));
         Assert.Equal((true, 3), (stopped.Cancelled, stopped.NotAttempted));
-        Directory.Delete(dir, true);
     }
 }
