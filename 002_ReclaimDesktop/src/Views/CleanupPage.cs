@@ -178,12 +178,19 @@ internal sealed class CleanupPage : UserControl
         };
 
         // Leaving the visual tree stops the thumbnail loader and releases every cached bitmap; the
-        // cache is emptied so a later redraw loads fresh ones.
+        // cache is emptied, and coming back lets the tiles go of the released bitmaps and redraws
+        // the tab, which loads fresh ones.
         DetachedFromVisualTree += (_, _) =>
         {
             thumbs?.Cancel();
             foreach (var bitmap in thumbCache.Values) bitmap?.Dispose();
             thumbCache.Clear();
+        };
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (result is null) return;
+            foreach (var tile in AllTiles()) tile.Thumb = null;
+            ShowTab();
         };
     }
 
