@@ -62,16 +62,16 @@ public sealed class MainWindowTests
     {
         var folder = AppSettings.Folder;
         AppSettings.Folder = Directory.CreateTempSubdirectory().FullName;
+        var phone = Path.Combine(AppSettings.Folder, "phone");
+        Phones.SamplePhone(phone);
+        Directory.CreateDirectory(Path.Combine(phone, "sdcard", "DCIM"));
+        File.Copy(Path.Combine(Phones.Stubs, "phone", "sdcard", "DCIM", "Camera", "IMG_20240502_183012.jpg"), Path.Combine(phone, "sdcard", "DCIM", "a.jpg"));
+        File.WriteAllText(Path.Combine(AppSettings.Folder, "settings.json"), JsonSerializer.Serialize(new { AdbPath = Path.Combine(Phones.Stubs, "adb") }));
+        Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "helper"));
+        File.Copy(Path.Combine(Phones.Stubs, "reclaim-helper.apk"), Path.Combine(AppContext.BaseDirectory, "helper", "reclaim-helper.apk"), true);
+        var main = new MainWindow();
         try
         {
-            var phone = Path.Combine(AppSettings.Folder, "phone");
-            Phones.SamplePhone(phone);
-            Directory.CreateDirectory(Path.Combine(phone, "sdcard", "DCIM"));
-            File.Copy(Path.Combine(Phones.Stubs, "phone", "sdcard", "DCIM", "Camera", "IMG_20240502_183012.jpg"), Path.Combine(phone, "sdcard", "DCIM", "a.jpg"));
-            File.WriteAllText(Path.Combine(AppSettings.Folder, "settings.json"), JsonSerializer.Serialize(new { AdbPath = Path.Combine(Phones.Stubs, "adb") }));
-            Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "helper"));
-            File.Copy(Path.Combine(Phones.Stubs, "reclaim-helper.apk"), Path.Combine(AppContext.BaseDirectory, "helper", "reclaim-helper.apk"), true);
-            var main = new MainWindow();
             main.Show();
             main.Navigate("cleanup");
             main.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Check phone photos")
@@ -88,10 +88,11 @@ public sealed class MainWindowTests
             main.UpdateLayout();
             Assert.NotSame(first, await Thumbnail());
             Assert.Contains(main.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Pixel 7: 1 photos checked");
-            main.Close();
         }
         finally
         {
+            // Closing stops the helper stand-in the check started.
+            main.Close();
             Directory.Delete(AppSettings.Folder, true);
             AppSettings.Folder = folder;
         }
