@@ -47,6 +47,15 @@ public sealed class PhotosTests : IDisposable
         return r.Exact.Concat(r.Similar).SelectMany(g => g.Photos).Where(p => p.IsSelected).ToList();
     }
 
+    /// <summary>The photos, with the token cancelled once the first has been handed out.</summary>
+    sealed class CancelAfterFirst(PhotoInfo[] photos, CancellationTokenSource cts) : IReadOnlyList<PhotoInfo>
+    {
+        public int Count => photos.Length;
+        public PhotoInfo this[int index] => photos[index];
+        public IEnumerator<PhotoInfo> GetEnumerator() { foreach (var p in photos) { yield return p; cts.Cancel(); } }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     [Fact]
     public void ImageMathOnKnownPixels()
     {
@@ -68,10 +77,15 @@ public sealed class PhotosTests : IDisposable
         var chosen = AssertGroups(await PhotoCleanup.AnalyzeAsync(
             await PhotoCleanup.MeasureFolderAsync(new FfmpegTool(), dir, null, warnings, default), PhotoCleanup.HashLocalAsync, null, default));
 
-        var (moved, review, errors) = await PhotoCleanup.MoveToReviewFolderAsync(dir, chosen, default);
-        Assert.Equal((2, 0), (moved, errors.Count));
-        Assert.All(chosen, p => Assert.True(File.Exists(Path.Combine(review, Path.GetRelativePath(dir, p.Path))) && !File.Exists(p.Path)));
-        Assert.Equal(2, JsonDocument.Parse(File.ReadAllText(Path.Combine(review, "moved-files.json"))).RootElement.GetArrayLength());
+        // Two runs, the second cancelled after its first move: each move is recorded, also when both
+        // runs fall in one minute and so share a review folder.
+        var (moved, _, errors) = await PhotoCleanup.MoveToReviewFolderAsync(dir, [chosen[0]], default);
+        Assert.Equal((1, 0), (moved, errors.Count));
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAsync<OperationCanceledException>(() => PhotoCleanup.MoveToReviewFolderAsync(dir, new CancelAfterFirst([chosen[1], chosen[0]], cts), cts.Token));
+        var reviews = Directory.GetDirectories(dir, "_Reclaim review *");
+        Assert.All(chosen, p => Assert.True(reviews.Any(r => File.Exists(Path.Combine(r, Path.GetRelativePath(dir, p.Path)))) && !File.Exists(p.Path)));
+        Assert.Equal(2, reviews.Sum(r => JsonDocument.Parse(File.ReadAllText(Path.Combine(r, "moved-files.json"))).RootElement.GetArrayLength()));
 
         // Without ffmpeg only identical copies are found.
         var again = Path.Combine(dir, "again");

@@ -156,6 +156,21 @@ public sealed class TextsTests : IDisposable
             new PrintOptions(new DateTimeOffset(day), new DateTimeOffset(day.AddDays(1)), true, "Pixel 7", "Me"), pdf: true, ffmpeg: new FfmpegTool());
         Assert.Equal(1, pdf.Attachments);
         Assert.Equal((1, 1), Pdf(Path.Combine(Directory.GetDirectories(pdf.Folder).Single(), "conversation.pdf")));
+
+        // A picture whose saved file is gone prints as its placeholder.
+        var printed = Path.Combine(dir, "gone.pdf");
+        await ConversationPrinter.WritePdfAsync(printed, thread, messages, messages.SelectMany(m => m.Parts).ToDictionary(p => p.Id, _ => Path.Combine(dir, "gone.jpg")),
+            new PrintOptions(null, null, true, "Pixel 7", "Me"), null, null, default);
+        Assert.Equal((1, 0), Pdf(printed));
+
+        // A message whose attachment can no longer be saved stays on the phone.
+        File.Delete(Path.Combine(dir, "phone", "helper", "parts", "101"));
+        var left = await client.MessagesAsync(thread.Id, default);
+        var kept = await new TextCleanupService().SaveThenDeleteAsync(client, [thread],
+            new Dictionary<long, IReadOnlyList<TextMessage>> { [thread.Id] = left }, left.Where(m => m.Kind == "mms").ToArray(), dir, true, null, default,
+            async c => await client.EnterDeleteWindowAsync(c));
+        Assert.Equal((2, 0, 1), (kept.Saved, kept.Deleted, kept.Failed));
+        Assert.Equal(2, (await client.MessagesAsync(thread.Id, default)).Count);
     }
 
     [Fact]

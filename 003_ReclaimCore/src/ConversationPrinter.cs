@@ -480,10 +480,15 @@ public static class ConversationPrinter
             catch (Exception e) when (e is IOException or TimeoutException or System.ComponentModel.Win32Exception) { }
         }
         // Without a shrunk copy, only .jpg or .jpeg files up to 3,145,728 bytes are read whole.
-        // Anything else returns null, so the PDF shows a text placeholder.
+        // Anything else, or a file that is missing or cannot be read, returns null, so the PDF
+        // shows a text placeholder.
         string extension = Path.GetExtension(path).ToLowerInvariant();
-        return extension is ".jpg" or ".jpeg" && new FileInfo(path).Length <= 3L << 20
-            ? await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false)
-            : null;
+        try
+        {
+            return extension is ".jpg" or ".jpeg" && new FileInfo(path).Length <= 3L << 20
+                ? await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false)
+                : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
 }

@@ -233,6 +233,7 @@ public sealed class IPhoneBackupReader : IDisposable
                     if (from is null)
                     {
                         if (skipped.Count < 40) skipped.Add(file.Name + " is listed but missing from the backup folder.");
+                        progress?.Report(new ExportProgress(++done, all.Length, file.Name));
                         continue;
                     }
                     string path = PhoneBackupService.UniquePath(Path.Combine(folder, "Photos", RecoveryService.SafeRelativePath(file.RelativePath["Media/DCIM/".Length..])));
@@ -289,7 +290,8 @@ public sealed class IPhoneBackupReader : IDisposable
 
     /// <summary>
     /// A backup's databases are opened as a temporary copy, so the backup folder itself
-    /// is never changed. The copy is deleted when the connection is disposed.
+    /// is never changed. The copy is deleted when the connection is disposed, or at once when it
+    /// cannot be opened.
     /// </summary>
     private SqliteConnection? OpenDatabase(string domain, string path)
     {
@@ -298,8 +300,9 @@ public sealed class IPhoneBackupReader : IDisposable
         string copy = Path.Combine(Path.GetTempPath(), "reclaim-" + Guid.NewGuid().ToString("N") + ".db");
         File.Copy(source, copy);
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = copy, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
-        connection.Open();
         connection.Disposed += (_, _) => { try { File.Delete(copy); } catch (IOException) { } };
+        try { connection.Open(); }
+        catch { connection.Dispose(); throw; }
         return connection;
     }
 

@@ -287,21 +287,22 @@ public static class PhotoCleanup
 
     /// <summary>
     /// Moves the chosen pictures aside, preserving their relative path under a dated review
-    /// folder inside the same tree, and records each move in moved-files.json.
+    /// folder inside the same tree, and records each move in moved-files.json. A cancelled run
+    /// still records the moves it made before it throws.
     /// </summary>
     public static async Task<(int Moved, string ReviewFolder, IReadOnlyList<string> Errors)> MoveToReviewFolderAsync(
         string root, IReadOnlyList<PhotoInfo> photos, CancellationToken ct)
     {
         root = Path.GetFullPath(root);
         // The folder name uses local time to the minute, so two runs in the same minute share one
-        // folder.
+        // folder and its record.
         var review = Path.Combine(root, $"_Reclaim review {DateTime.Now:yyyy-MM-dd HHmm}");
         var errors = new List<string>();
         var records = new List<object>();
         var moved = 0;
         foreach (var p in photos)
         {
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested) break;
             try
             {
                 var source = Path.GetFullPath(p.Path);
@@ -327,12 +328,16 @@ public static class PhotoCleanup
             }
         }
         // The record is written only after a move, so if nothing moved, the returned review folder
-        // path may not exist.
+        // path may not exist. An earlier run's record in the same folder is kept ahead of this one's.
         if (moved > 0)
         {
-            await File.WriteAllTextAsync(Path.Combine(review, "moved-files.json"),
+            var recordFile = Path.Combine(review, "moved-files.json");
+            if (File.Exists(recordFile))
+                records.InsertRange(0, System.Text.Json.JsonSerializer.Deserialize<List<System.Text.Json.JsonElement>>(File.ReadAllText(recordFile))!.Cast<object>());
+            await File.WriteAllTextAsync(recordFile,
                 System.Text.Json.JsonSerializer.Serialize(records, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })).ConfigureAwait(false);
         }
+        ct.ThrowIfCancellationRequested();
         return (moved, review, errors);
     }
 

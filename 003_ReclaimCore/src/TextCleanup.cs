@@ -1,7 +1,8 @@
 namespace Reclaim.Core;
 
 /// <summary>
-/// Failed also counts messages skipped because their conversation was not among the saved threads.
+/// Failed also counts messages skipped because their conversation was not among the saved threads
+/// or an attachment of theirs was not saved.
 /// </summary>
 public sealed record TextDeleteReport(string? ExportFolder, int Requested, int Saved,
     int Deleted, int Failed, bool Cancelled, IReadOnlyList<string> Warnings)
@@ -13,7 +14,8 @@ public sealed class TextCleanupService
 {
     /// <summary>
     /// Saves the selected conversations first, then deletes from the phone. Nothing is
-    /// deleted when an export of a selected conversation did not complete.
+    /// deleted when an export of a selected conversation did not complete, nor a message whose
+    /// attachment was not saved.
     /// </summary>
     /// <param name="deleteWindow">
     /// Optional scope opened before deleting and disposed once deletion has finished.
@@ -28,6 +30,7 @@ public sealed class TextCleanupService
         var warnings = new List<string>();
         string? folder = null;
         int saved = 0;
+        var unsaved = new HashSet<(string Kind, long Id)>();
         // With no destination or no threads, the export is skipped and the deletion runs without a
         // save step.
         if (destination is not null && threads.Count > 0)
@@ -38,6 +41,7 @@ public sealed class TextCleanupService
             folder = export.Folder;
             saved = export.Messages;
             warnings.AddRange(export.Warnings);
+            unsaved.UnionWith(export.Unsaved);
             // If the export is cancelled, the method returns before any deletion, so a partial
             // save never leads to removal from the phone.
             if (export.Cancelled)
@@ -48,12 +52,13 @@ public sealed class TextCleanupService
         if (deleteAfter && toDelete.Count > 0)
         {
             // When a destination was given, only messages whose ThreadId belongs to an exported
-            // thread may be deleted. With a null destination every requested message is eligible.
+            // thread, and whose attachments were saved, may be deleted. With a null destination
+            // every requested message is eligible.
             HashSet<long>? savedThreads = destination is null
                 ? null : threads.Select(t => t.Id).ToHashSet();
             var eligible = savedThreads is null
                 ? toDelete
-                : toDelete.Where(m => savedThreads.Contains(m.ThreadId)).ToArray();
+                : toDelete.Where(m => savedThreads.Contains(m.ThreadId) && !unsaved.Contains((m.Kind, m.Id))).ToArray();
             failed += toDelete.Count - eligible.Count;
             // The window is opened only when something will actually be deleted. The finally block
             // always disposes it, including on cancellation or an exception.

@@ -16,10 +16,12 @@ namespace Reclaim.Core;
 
 /// <summary>
 /// The outcome of a text export. Folder is the dated session folder, and the counts cover only
-/// conversations whose files were written.
+/// conversations whose files were written. Unsaved names the messages with an attachment that
+/// was not saved.
 /// </summary>
 public sealed record TextExportReport(string Folder, int Conversations, int Messages,
-    int Attachments, long AttachmentBytes, bool Cancelled, IReadOnlyList<string> Warnings);
+    int Attachments, long AttachmentBytes, bool Cancelled, IReadOnlyList<string> Warnings,
+    IReadOnlySet<(string Kind, long Id)> Unsaved);
 
 /// <summary>
 /// Writes conversations, attachments, and a static page. Nothing is sent or
@@ -63,6 +65,7 @@ public sealed class TextExportService
         Directory.CreateDirectory(session);
 
         var warnings = new List<string>();
+        var unsaved = new HashSet<(string Kind, long Id)>();
         int conversations = 0, messageCount = 0, attachmentCount = 0, done = 0;
         long attachmentBytes = 0;
         bool cancelled = false;
@@ -116,6 +119,7 @@ public sealed class TextExportService
                                     .Equals(data.Sha256, StringComparison.OrdinalIgnoreCase))
                             {
                                 warnings.Add("Attachment " + part.Name + " did not match the phone and was skipped.");
+                                unsaved.Add((message.Kind, message.Id));
                                 continue;
                             }
                         }
@@ -145,6 +149,7 @@ public sealed class TextExportService
                     catch (Exception ex) when (ex is IOException or TimeoutException)
                     {
                         warnings.Add("Attachment " + part.Name + " could not be saved: " + ex.Message);
+                        unsaved.Add((message.Kind, message.Id));
                     }
                 }
                 if (cancelled) break;
@@ -206,7 +211,7 @@ public sealed class TextExportService
             }, Indented), CancellationToken.None).ConfigureAwait(false);
 
         return new TextExportReport(session, conversations, messageCount, attachmentCount,
-            attachmentBytes, cancelled, warnings);
+            attachmentBytes, cancelled, warnings, unsaved);
     }
 
     /// <summary>

@@ -325,27 +325,35 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
         // The returned host port becomes localPort, which OpenAsync connects to.
         var port = await adb.ForwardAbstractSocketAsync(serial, socketName, ct).ConfigureAwait(false);
 
-        // Set here so that DisposeAsync removes the port forward once it exists, even if the hello
-        // loop below then fails.
+        // Set here so that DisposeAsync removes the port forward once it exists; the hello loop
+        // below disposes the client when it fails or is cancelled.
         var client = new TextsHelperClient(adb, serial, socketName, token, port) { forwarded = true };
 
         // The service needs a moment after the foreground call before the socket accepts.
         // Poll with `hello`; a timeout here means the apk never came up, not a slow phone.
-        for (var attempt = 0; ; attempt++)
+        try
         {
-            // Attempts 0 through 14 that fail with IOException wait and retry, while the
-            // IOException on attempt 15 propagates. That makes at most 16 tries and 15 waits,
-            // about 4.5 s of delay; any other exception leaves at once.
-            try
+            for (var attempt = 0; ; attempt++)
             {
-                await client.HelloAsync(ct).ConfigureAwait(false);
-                return client;
+                // Attempts 0 through 14 that fail with IOException wait and retry, while the
+                // IOException on attempt 15 propagates. That makes at most 16 tries and 15 waits,
+                // about 4.5 s of delay; any other exception leaves at once.
+                try
+                {
+                    await client.HelloAsync(ct).ConfigureAwait(false);
+                    return client;
+                }
+                catch (IOException) when (attempt < 15)
+                {
+                    // The delay honours ct, so a cancel ends the polling.
+                    await Task.Delay(300, ct).ConfigureAwait(false);
+                }
             }
-            catch (IOException) when (attempt < 15)
-            {
-                // The delay honours ct, so a cancel ends the polling.
-                await Task.Delay(300, ct).ConfigureAwait(false);
-            }
+        }
+        catch
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
         }
     }
 
@@ -571,6 +579,12 @@ public sealed class TextsHelperClient : ITextsHelper, IAsyncDisposable, IPhoneDa
             // The socket is disposed here because no HelperConnection will own it.
             socket.Dispose();
             throw new IOException("Lost the connection to the phone helper. Reconnect the phone and try again.", ex);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled connect leaves no HelperConnection to own the socket either.
+            socket.Dispose();
+            throw;
         }
         return new HelperConnection(socket);
     }
