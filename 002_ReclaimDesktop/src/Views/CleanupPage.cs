@@ -275,6 +275,8 @@ internal sealed class CleanupPage : UserControl
 
             serial = null; deviceName = null; folderRoot = folder;
             Show(analysis, $"{Path.GetFileName(folder)}: {analysis.PhotosChecked:N0} photos checked");
+            // What measuring could not read is told after the summary.
+            if (warnings.Count > 0) explain.Text += " " + string.Join(" ", warnings);
 
             // Without ffmpeg only the identical-copy check took place, so the status says so after
             // Show writes its own message.
@@ -527,9 +529,14 @@ internal sealed class CleanupPage : UserControl
                 }
 
                 // A cached path, including a cached failure, is applied without loading it again.
-                if (thumbCache.TryGetValue(t.Photo.Path, out var cached))
+                // The cache is read on the UI thread, which alone writes it.
+                if (await Dispatcher.UIThread.InvokeAsync(() =>
+                    {
+                        if (!thumbCache.TryGetValue(t.Photo.Path, out var cached)) return false;
+                        t.Thumb = cached;
+                        return true;
+                    }))
                 {
-                    await Dispatcher.UIThread.InvokeAsync(() => t.Thumb = cached);
                     continue;
                 }
 
@@ -557,9 +564,10 @@ internal sealed class CleanupPage : UserControl
                 }
 
                 // Checked again after the slow load so a cancelled loader does not cache or apply
-                // a bitmap after the tab changed.
+                // a bitmap after the tab changed; it releases the bitmap instead.
                 if (cts.IsCancellationRequested)
                 {
+                    bitmap?.Dispose();
                     break;
                 }
 

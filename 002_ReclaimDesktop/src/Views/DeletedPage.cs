@@ -177,12 +177,14 @@ internal sealed class DeletedPage : UserControl
                 var devices = await main.RefreshDevicesAsync(ct);
                 // The first authorized phone is used. Any unauthorized phones are skipped, and the
                 // exception message becomes what the user sees if none is ready.
-                device = devices.FirstOrDefault(d => d.IsAuthorized) ?? throw new InvalidOperationException("No ready phone found. Unlock the phone, approve USB debugging, then check again.");
-                main.Status = $"Checking {device.Model} for deleted-item candidates…";
-                var found = await main.Adb.CheckDeletedItemsAsync(device.Serial, ct);
+                var phone = devices.FirstOrDefault(d => d.IsAuthorized) ?? throw new InvalidOperationException("No ready phone found. Unlock the phone, approve USB debugging, then check again.");
+                main.Status = $"Checking {phone.Model} for deleted-item candidates…";
+                var found = await main.Adb.CheckDeletedItemsAsync(phone.Serial, ct);
 
-                // Replace the results completely before filtering, so a new check never mixes in
-                // rows from an earlier device or an earlier run.
+                // The device changes together with the results, so a failed check keeps an earlier
+                // device with its own rows. The results are replaced completely before filtering,
+                // so a new check never mixes in rows from an earlier device or an earlier run.
+                device = phone;
                 all.Clear();
                 all.AddRange(found.Candidates.Files);
                 Filter();

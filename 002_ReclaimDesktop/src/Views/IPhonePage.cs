@@ -277,11 +277,17 @@ internal sealed class IPhonePage : UserControl
             // Prefers the first paired device, then any device. With an empty list the selection
             // becomes null.
             deviceBox.SelectedItem = devices.FirstOrDefault(d => d.Paired) ?? devices.FirstOrDefault();
-            // The headline changes only in the empty case. Otherwise it keeps whatever text it had
-            // before.
+            // The headline changes in the empty case, and when a device is back after a failed
+            // listing, whose headline and error label are reset. Otherwise it keeps whatever text
+            // it had before.
             if (devices.Count == 0)
             {
                 headline.Text = "No iPhone found";
+            }
+            else if (headline.Text is "No iPhone found" or "iPhone support not set up")
+            {
+                headline.Text = "No iPhone checked yet";
+                label.Text = "";
             }
         }
         catch (IOException ex)

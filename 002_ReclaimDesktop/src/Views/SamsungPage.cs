@@ -110,6 +110,7 @@ sealed class SamsungPage : UserControl
                 headline.Text = "Samsung USB check incomplete";
                 summary.Text = "The USB device list couldn't be fully read, or the check was cancelled. No conclusion was made.";
                 nextStep.Text = "Check again.";
+                technical.Text = "No complete USB check has been run.";
             }
         }
     });

@@ -142,17 +142,18 @@ internal sealed class ScreenPage : UserControl
 
 		//  It has to find a phone first, so this page can be the first stop
 		//  and not an afterthought under the connection steps.
+		serial = null;
 		await main.RunAsync(async ct =>
 		{
 			var d = await main.ReadyPhoneAsync(ct);
+			var png = await main.Adb.CaptureScreenAsync(d.Serial, ct);
 			serial = d.Serial;
-			var png = await main.Adb.CaptureScreenAsync(serial, ct);
 			Show(png);
 			headline.Text = d.Model + " · live";
 			controls.IsVisible = true;
 			main.Status = "Showing the phone's screen. Click it to tap.";
 		});
-		// When no phone was found, serial stays null and no loop starts.
+		// When no phone was found or its first capture failed, serial stays null and no loop starts.
 		if (serial is null) return;
 
 		var cts = new CancellationTokenSource();
