@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
@@ -216,7 +217,7 @@ public static partial class CardRecoveryService
                 // sort in card order.
                 string leaf = $"{(hit.Kind == FileKind.Video ? "video" : hit.Kind == FileKind.Audio ? "audio" : "photo")}-{a:X10}{hit.Extension}";
 
-                string saved;
+                string? saved;
                 string hash;
                 if (dryRun)
                 {
@@ -227,7 +228,7 @@ public static partial class CardRecoveryService
                 {
                     try
                     {
-                        saved = Save(reader, a, hit.Length, Path.Combine(session, pool), leaf, ct, out hash)!;
+                        saved = Save(reader, a, hit.Length, Path.Combine(session, pool), leaf, ct, out hash);
                     }
                     catch (CardReadException)
                     {
@@ -236,8 +237,8 @@ public static partial class CardRecoveryService
                         continue;
                     }
                 }
-                // Save returns null only when cancellation is noticed partway through. The '!' at
-                // the call hides that null, and this check turns it into a stop.
+                // Save returns null only when cancellation is noticed partway through, and this
+                // check turns it into a stop.
                 if (saved is null)
                 {
                     stopped = true;
@@ -607,7 +608,7 @@ public static partial class CardRecoveryService
             if (size == 1)
             {
                 if (r.Read(pos, hdr) < 16) break;
-                size = (long)BinaryPrimitivesBE64(hdr.Slice(8));
+                size = (long)BinaryPrimitives.ReadUInt64BigEndian(hdr.Slice(8));
             }
             if (size < 8 || size > 8L * 1024 * 1024 * 1024)
                 break;
@@ -650,7 +651,7 @@ public static partial class CardRecoveryService
             return null;
         // The RIFF size leaves out the 8-byte header, which is added back here. For example, a
         // field value of 1000 means 1008 bytes on disk.
-        long size = BinaryPrimitivesLE32(hdr.Slice(4)) + 8L;
+        long size = BinaryPrimitives.ReadUInt32LittleEndian(hdr.Slice(4)) + 8L;
         bool webp = hdr.Slice(8, 4).SequenceEqual("WEBP"u8);
         // WebP is limited to ReserveBytes, which is 64 MB, and AVI to 4 GB.
         if (size < 20 || size > (webp ? ReserveBytes : 4L * 1024 * 1024 * 1024))
@@ -662,8 +663,6 @@ public static partial class CardRecoveryService
     }
 
     static uint BE32(ReadOnlySpan<byte> s) => (uint)(s[0] << 24 | s[1] << 16 | s[2] << 8 | s[3]);
-    static ulong BinaryPrimitivesBE64(ReadOnlySpan<byte> s) => (ulong)BE32(s) << 32 | BE32(s[4..]);
-    static uint BinaryPrimitivesLE32(ReadOnlySpan<byte> s) => (uint)(s[0] | s[1] << 8 | s[2] << 16 | s[3] << 24);
 
     static bool IsBoxName(ReadOnlySpan<byte> s)
     {
