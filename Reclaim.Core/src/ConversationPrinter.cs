@@ -11,14 +11,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -226,11 +223,11 @@ public static class ConversationPrinter
                         height = rows[index].Height;
                     }
 
-                    var page = rows.Skip(index).Take(take).ToArray();
+                    var bubbleRows = rows.Skip(index).Take(take).ToArray();
                     // The width is the widest row plus padding, at least 60 and at most bubbleMax.
                     // Sent bubbles are placed flush right.
                     double width = Math.Min(bubbleMax,
-                        Math.Max(page.Max(r => r.Image != null ? r.ImageWidth : pdf.Measure(r.Text ?? "", r.Small ? 8.8 : TextSize)) + 2 * Pad,
+                        Math.Max(bubbleRows.Max(r => r.Image != null ? r.ImageWidth : pdf.Measure(r.Text ?? "", r.Small ? 8.8 : TextSize)) + 2 * Pad,
                                  60));
                     double x = m.IsSent ? Margin + layout.Width - width : Margin;
                     if (first)
@@ -248,7 +245,7 @@ public static class ConversationPrinter
                     pdf.Rect(x, layout.Y - boxHeight, width, boxHeight, m.IsSent ? SentFill : ReceivedFill, 9);
                     double y = layout.Y - Pad;
                     PdfColor ink = m.IsSent ? White : Ink;
-                    foreach (var row in page)
+                    foreach (var row in bubbleRows)
                     {
                         if (row.Image != null)
                             pdf.Image(row.Image, x + Pad, y - row.Height + 2, row.ImageWidth, row.Height - 4);

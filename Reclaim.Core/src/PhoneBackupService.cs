@@ -351,12 +351,12 @@ public sealed class PhoneBackupService(AdbService adb)
         await File.WriteAllTextAsync(Path.Combine(folder, ManifestName),
             JsonSerializer.Serialize(manifest, Json)).ConfigureAwait(false);
 
-        var report2 = new BackupReport(folder, copied, skipped, failed, bytes, contactCount, callCount, eventCount, textCount, messageCount,
+        var backupReport = new BackupReport(folder, copied, skipped, failed, bytes, contactCount, callCount, eventCount, textCount, messageCount,
             interrupted, stoppedForSpace, warnings);
         Directory.CreateDirectory(Path.Combine(folder, "Reports"));
         await File.WriteAllTextAsync(Path.Combine(folder, "Reports", $"backup {stamp}.json"),
-            JsonSerializer.Serialize(report2, Json)).ConfigureAwait(false);
-        return report2;
+            JsonSerializer.Serialize(backupReport, Json)).ConfigureAwait(false);
+        return backupReport;
     }
 
     internal static string UniquePath(string path)

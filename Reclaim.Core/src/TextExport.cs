@@ -50,7 +50,7 @@ public sealed class TextExportService
         // Embed a system font in every PDF so it shows every character
         // instead of a basic font that drops anything outside printable
         // Western text.
-        Reclaim.Core.TrueTypeFont? font = pdf ? Reclaim.Core.TrueTypeFont.FindSystemFont() : null;
+        TrueTypeFont? font = pdf ? TrueTypeFont.FindSystemFont() : null;
 
         // Checked before any folder is created, so an empty choice leaves nothing on disk.
         if (threads.Count == 0)
@@ -107,7 +107,7 @@ public sealed class TextExportService
                     try
                     {
                         var data = await helper.PartAsync(part.Id, ct).ConfigureAwait(false);
-                        var actual = SHA256.Create();
+                        var sha256 = SHA256.Create();
                         try
                         {
                             // The hash is compared only when the phone sent one; with an empty or
@@ -115,7 +115,7 @@ public sealed class TextExportService
                             // continue skips the save, and the finally block still disposes the
                             // hasher.
                             if (!string.IsNullOrEmpty(data.Sha256) &&
-                                !Convert.ToHexString(actual.ComputeHash(data.Bytes))
+                                !Convert.ToHexString(sha256.ComputeHash(data.Bytes))
                                     .Equals(data.Sha256, StringComparison.OrdinalIgnoreCase))
                             {
                                 warnings.Add("Attachment " + part.Name + " did not match the phone and was skipped.");
@@ -125,7 +125,7 @@ public sealed class TextExportService
                         }
                         finally
                         {
-                            actual.Dispose();
+                            sha256.Dispose();
                         }
                         // The attachments folder is created only when there is something to store,
                         // so text-only threads get no empty folder.

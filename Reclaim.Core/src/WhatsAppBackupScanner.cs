@@ -42,11 +42,11 @@ public static class WhatsAppBackupInspector
         // files.
         byte[] prefix = new byte[(int)Math.Min(size, 65536)];
         await input.ReadExactlyAsync(prefix, ct).ConfigureAwait(false);
-        string header = InspectHeader(prefix, size, named.Format);
-        string md5 = "Not assessed for this format";
+        string headerStatus = InspectHeader(prefix, size, named.Format);
+        string checksumStatus = "Not assessed for this format";
         // The trailer check runs only when the header parsed as crypt14 or crypt15 and matched the
         // filename, because any other header status starts with a different word.
-        if ((named.Format == "crypt14" || named.Format == "crypt15") && header.StartsWith("Recognized", StringComparison.Ordinal) && size > 32)
+        if ((named.Format == "crypt14" || named.Format == "crypt15") && headerStatus.StartsWith("Recognized", StringComparison.Ordinal) && size > 32)
         {
             input.Position = 0;
             using var digest = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
@@ -61,10 +61,10 @@ public static class WhatsAppBackupInspector
                 digest.AppendData(b, 0, r); remaining -= r;
             }
             byte[] trailer = new byte[16]; await input.ReadExactlyAsync(trailer, ct).ConfigureAwait(false);
-            md5 = CryptographicOperations.FixedTimeEquals(digest.GetHashAndReset(), trailer)
+            checksumStatus = CryptographicOperations.FixedTimeEquals(digest.GetHashAndReset(), trailer)
                 ? "MD5 trailer matches — not encryption authentication" : "MD5 trailer not confirmed — may be multipart or damaged";
         }
-        return new WhatsAppBackupInspection(named.Name, size, sha, named.Format, named.IsIncremental, header, md5);
+        return new WhatsAppBackupInspection(named.Name, size, sha, named.Format, named.IsIncremental, headerStatus, checksumStatus);
     }
 
     private static string InspectHeader(byte[] bytes, long size, string expected)
