@@ -1,7 +1,6 @@
 /*
  * The WhatsApp part of AdbService: lists the encrypted msgstore backups in WhatsApp's three backup
  * folders and checks, without reading anything, whether the adb shell may reach WhatsApp's key.
- * Kept in its own file so it can join the build together with WhatsAppBackupScanner.cs.
  */
 namespace Reclaim.Core;
 

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Reclaim.Core;
 
 /// <summary>Progress reported while exporting recovered files.</summary>

@@ -7,7 +7,6 @@
 namespace Reclaim.Core;
 
 using System;
-using System.Text.Json;
 
 /// <summary>What a JPEG tells us about itself — enough to size and orient it without decoding.</summary>
 public static class Jpeg

@@ -3,7 +3,6 @@
  * plus the id, size and EXIF orientation of an embedded image.
  */
 using System.Globalization;
-using System.IO.Compression;
 
 namespace Reclaim.Core;
 

@@ -6,7 +6,6 @@
  * the phone once and updated after each copy. Each file is pushed to a temporary name, checked by
  * hash and then moved into place. All counts and notes end up in one report.
  */
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Reclaim.Core;

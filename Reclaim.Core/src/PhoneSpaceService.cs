@@ -85,8 +85,7 @@ public sealed class PhoneSpaceService
                     new FileInfo(outcome.Saved).Length, outcome.Sha256, outcome.Deleted, outcome.DeleteError));
             progress?.Report(new ExportProgress(++done, files.Count, outcome.Item.File.Name));
         }, ct).ConfigureAwait(false);
-        bool cancelled = result.Cancelled, cut = result.StoppedForSpace;
-        var report = new MoveReport(session, deleteFromPhone, files.Count, cancelled, cut, entries);
+        var report = new MoveReport(session, deleteFromPhone, files.Count, result.Cancelled, result.StoppedForSpace, entries);
         // The report lands inside the session folder, after all copying has finished or stopped.
         await File.WriteAllTextAsync(Path.Combine(session, "phone-copy-report.json"),
             JsonSerializer.Serialize(new { tool = "Syvalix Phone Reclaim", CreatedUtc = DateTimeOffset.UtcNow, DeviceSerial = serial,
@@ -115,7 +114,7 @@ public sealed class PhoneSpaceService
     }
 }
 
-// One photo on the phone.
+// One photo, on the phone or in a local folder.
 public sealed class PhotoInfo : System.ComponentModel.INotifyPropertyChanged
 {
     public required string Path { get; init; }

@@ -5,6 +5,6 @@ public enum SourceKind
 {
     /// <summary>A local folder (streaming FolderScanner).</summary>
     Folder,
-    /// <summary>An Android device over ADB (AndroidScanner).</summary>
+    /// <summary>An Android device over ADB (AdbService.ScanAsync).</summary>
     Device,
 }

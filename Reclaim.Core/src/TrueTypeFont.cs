@@ -87,9 +87,9 @@ public sealed class TrueTypeFont
             throw new InvalidDataException("This font does not allow embedding.");
 
         var head = tables["head"].Offset;
-        UnitsPerEm = (int)U16(data, head + 18);
+        UnitsPerEm = U16(data, head + 18);
         // xMin, yMin, xMax and yMax are signed values at +36 through +42.
-        BBox = ((int)S16(data, head + 36), (int)S16(data, head + 38), (int)S16(data, head + 40), (int)S16(data, head + 42));
+        BBox = (S16(data, head + 36), S16(data, head + 38), S16(data, head + 40), S16(data, head + 42));
 
         var hhea = tables["hhea"].Offset;
         Ascent = S16(data, hhea + 4);
