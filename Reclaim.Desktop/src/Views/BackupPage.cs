@@ -246,9 +246,7 @@ internal sealed class BackupPage : UserControl
             // Contacts, calls, calendar and texts need the phone side helper. Start it only when it
             // will be used, and carry on without it rather than failing the whole backup.
             IPhoneDataSource? data = null;
-            // This local is the helper connection, not the texts checkbox field it shares a name
-            // with.
-            ITextsHelper? texts = null;
+            ITextsHelper? textsHelper = null;
             // The helper is only started when at least one non-file part is ticked. A files-only
             // backup never touches it.
             if ((parts & (BackupParts.Contacts | BackupParts.CallHistory | BackupParts.Calendar | BackupParts.Texts)) != 0)
@@ -260,7 +258,7 @@ internal sealed class BackupPage : UserControl
                     // the data and texts source.
                     await client.EnsureDataSupportAsync(ct);
                     data = client;
-                    texts = client;
+                    textsHelper = client;
                 }
                 catch (IOException e)
                 {
@@ -281,7 +279,7 @@ internal sealed class BackupPage : UserControl
             // The service gets the phone's serial and model, plus whichever helper sources
             // connected.
             BackupReport report = await new PhoneBackupService(main.Adb)
-                .BackupAsync(new BackupSources(phone.Serial, phone.Model, data, texts), root, options, progress, ct);
+                .BackupAsync(new BackupSources(phone.Serial, phone.Model, data, textsHelper), root, options, progress, ct);
 
             // Only ticked parts are listed. For example, files and contacts give "120 new files
             // (…), 3,400 already saved, 812 contacts." Failed files are mentioned only when there

@@ -64,7 +64,7 @@ internal sealed class CleanupPage : UserControl
     /// Cancellation for the running thumbnail loader; replaced on every ShowTab so only the newest
     /// loader keeps writing thumbnails.
     /// </summary>
-    private CancellationTokenSource? thumbs;
+    private CancellationTokenSource? thumbnailLoader;
     /// <summary>
     /// Bitmaps keyed by photo path, filled on the UI thread; a null entry records a failed load so
     /// the loader does not try it again. The bitmaps are disposed when the page leaves the visual
@@ -182,7 +182,7 @@ internal sealed class CleanupPage : UserControl
         // the tab, which loads fresh ones.
         DetachedFromVisualTree += (_, _) =>
         {
-            thumbs?.Cancel();
+            thumbnailLoader?.Cancel();
             foreach (var bitmap in thumbCache.Values) bitmap?.Dispose();
             thumbCache.Clear();
         };
@@ -387,7 +387,7 @@ internal sealed class CleanupPage : UserControl
     {
         // Stops the previous loader before new tiles are built, so it does not keep loading for
         // tiles that are no longer shown.
-        thumbs?.Cancel();
+        thumbnailLoader?.Cancel();
 
         Control content;
         List<PhotoTile> visibleTiles;
@@ -513,7 +513,7 @@ internal sealed class CleanupPage : UserControl
         var cts = new CancellationTokenSource();
         // The local cts, not the field, is checked inside the loop, so a later ShowTab that
         // replaces the field still stops this loop.
-        thumbs = cts;
+        thumbnailLoader = cts;
         // Helper and serial are read once here, so the whole loop uses one source even if a new
         // check starts meanwhile.
         var helper = main.Helper;
@@ -549,7 +549,7 @@ internal sealed class CleanupPage : UserControl
                     {
                         var bytes = await helper.ThumbnailAsync(t.Photo.MediaId, cts.Token);
                         using var stream = new MemoryStream(bytes);
-                        bitmap = Bitmap.DecodeToWidth(stream, 140, BitmapInterpolationMode.HighQuality);
+                        bitmap = Bitmap.DecodeToWidth(stream, Media.Thumbnailer.Width, BitmapInterpolationMode.HighQuality);
                     }
                     else
                     {

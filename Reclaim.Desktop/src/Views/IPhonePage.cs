@@ -126,7 +126,7 @@ internal sealed class IPhonePage : UserControl
                     DockR(check),
                     Ui.Stack(headline,
                         Pad(new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { deviceBox, Col(refresh, 1, 8) } }, 14),
-                        ControlExtensions.WithMarginTop(bar, 12), ControlExtensions.WithMarginTop(label, 6)),
+                        bar.WithMarginTop(12), label.WithMarginTop(6)),
                 },
             }, 16),
             Ui.Card(Ui.Stack(
@@ -255,10 +255,10 @@ internal sealed class IPhonePage : UserControl
                 dest, photos, texts, contacts, calls, pdf: true,
                 ffmpeg: main.Ffmpeg, progress: progress, ct), ct);
 
-            var s = $"{r.Photos:N0} photos and videos, {r.Conversations:N0} conversations ({r.Messages:N0} messages), {r.Contacts:N0} contacts, {r.Calls:N0} calls.";
+            var summary = $"{r.Photos:N0} photos and videos, {r.Conversations:N0} conversations ({r.Messages:N0} messages), {r.Contacts:N0} contacts, {r.Calls:N0} calls.";
             // Only the first warning is added to the status line.
-            main.Status = "Saved " + s + (r.Warnings.Count > 0 ? " " + r.Warnings[0] : "");
-            main.RecordTask("Saved from an iPhone backup", info.DeviceName, s, r.Folder);
+            main.Status = "Saved " + summary + (r.Warnings.Count > 0 ? " " + r.Warnings[0] : "");
+            main.RecordTask("Saved from an iPhone backup", info.DeviceName, summary, r.Folder);
             MainWindow.OpenFolder(r.Folder);
         }, showProgress: true);
     }

@@ -201,11 +201,11 @@ sealed class RecoverPage : UserControl
 
     async Task FinishScanAsync(RecoverySource src, ScanResult result, CancellationToken ct)
     {
-        var search = new FileSearchSnapshot(src, DateTimeOffset.Now, result);
+        var snapshot = new FileSearchSnapshot(src, DateTimeOffset.Now, result);
         // The results appear before the save runs; the status changes only after the save
         // completes.
-        Display(search);
-        await search.SaveAsync(SearchFolder, ct);
+        Display(snapshot);
+        await snapshot.SaveAsync(SearchFolder, ct);
         main.Status = $"Search saved on this computer. {result.Files.Count:N0} files found.";
     }
 
@@ -302,15 +302,15 @@ sealed class RecoverPage : UserControl
             // source takes the plain copy path below.
             if (remove && moveDevice is not null)
             {
-                var move = await new PhoneSpaceService(main.Adb).CopyToComputerAsync(src.Id, selected, chosen, deleteFromPhone: true, progress: progress, ct: ct);
+                var moveReport = await new PhoneSpaceService(main.Adb).CopyToComputerAsync(src.Id, selected, chosen, deleteFromPhone: true, progress: progress, ct: ct);
                 // Ordinal set of source paths whose phone originals were actually deleted; entries
                 // that failed verification are not in it.
-                var removed = move.Entries.Where(entry => entry.DeletedFromPhone).Select(entry => entry.Source).ToHashSet(StringComparer.Ordinal);
+                var removed = moveReport.Entries.Where(entry => entry.DeletedFromPhone).Select(entry => entry.Source).ToHashSet(StringComparer.Ordinal);
                 // Example: 12 selected, 2 protected so 10 sent, 7 removed gives "7 removed · 5
                 // kept on phone." because 10 + 2 − 7 = 5.
                 var done = $"{removed.Count:N0} removed · {selected.Length + protectedCount - removed.Count:N0} kept on phone." +
-                    (move.StoppedForSpace ? " The computer is low on space." : move.Cancelled ? " Move cancelled." : "");
-                main.Status = done; main.RecordTask("Moved phone files", src.Name, done, move.Folder);
+                    (moveReport.StoppedForSpace ? " The computer is low on space." : moveReport.Cancelled ? " Move cancelled." : "");
+                main.Status = done; main.RecordTask("Moved phone files", src.Name, done, moveReport.Folder);
                 if (removed.Count > 0)
                 {
                     // With-expressions build a new snapshot whose file list drops every file whose

@@ -86,7 +86,7 @@ internal sealed class ScreenPage : UserControl
 		var swipe = Ui.Ghost("Swipe up");
 		swipe.Click += Swipe;
 		var send = Ui.Primary("Send text");
-		send.Click += Send;
+		send.Click += SendText;
 		var enter = Ui.Ghost("Enter");
 		enter.Click += Enter;
 
@@ -265,7 +265,7 @@ internal sealed class ScreenPage : UserControl
 		var from = pixelHeight / 2;
 		// On a 2400-high phone a positive delta swipes from 1200 to 1800 and a negative one to
 		// 600; a zero delta swipes to the same point.
-		var to = from + (int)Math.Sign(delta) * (int)(pixelHeight * 0.25);
+		var to = from + Math.Sign(delta) * (int)(pixelHeight * 0.25);
 		await Send(ct => main.Adb.SwipeAsync(serial, x, from, x, to, 200, ct));
 	}
 
@@ -353,7 +353,7 @@ internal sealed class ScreenPage : UserControl
 		await Send(ct => main.Adb.SwipeAsync(serial!, pixelWidth / 2, pixelHeight * 9 / 10,
 			pixelWidth / 2, pixelHeight * 3 / 10, 300, ct));
 
-	private async void Send(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+	private async void SendText(object sender, Avalonia.Interactivity.RoutedEventArgs e)
 	{
 		// The text is read before the box is cleared, so it is sent once and the box is ready for
 		// the next entry.
