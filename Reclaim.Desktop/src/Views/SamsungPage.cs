@@ -5,7 +5,6 @@ using Reclaim.Core;
 using System;
 using System.Collections.ObjectModel;
 
-using static Reclaim.Desktop.Views.Ui;
 namespace Reclaim.Desktop.Views;
 /// <summary>
 /// Page that reports which Samsung phones the computer sees over USB; it only reads USB device
@@ -48,8 +47,7 @@ sealed class SamsungPage : UserControl
             })
         };
 
-        var status = new ScrollViewer();
-        status.Content = Ui.Stack(
+        Content = new ScrollViewer { Content = Ui.Stack(
             Ui.Card(new DockPanel { Children = { DockR(inspect), Ui.Stack(headline, Pad(summary, 8), Pad(nextStep, 8), list) } }, 16),
             new Grid
             {
@@ -65,11 +63,10 @@ sealed class SamsungPage : UserControl
                 }
             }.WithMarginBottom(16),
             Ui.Card(Ui.Stack(new DockPanel { Children = { DockR(export), Ui.H2("Technical details") } },
-                Pad(technical, 10)), 0));
-        Content = status;
+                Pad(technical, 10)), 0)) };
     }
 
-    async System.Threading.Tasks.Task CheckAsync() => await main.RunAsync(async ct =>
+    async Task CheckAsync() => await main.RunAsync(async ct =>
     {
         // Clears the previous result before the new check starts, so a failed or cancelled check
         // leaves nothing stale for export to save.
@@ -115,7 +112,7 @@ sealed class SamsungPage : UserControl
         }
     });
 
-    async System.Threading.Tasks.Task ExportAsync()
+    async Task ExportAsync()
     {
         // Export needs a finished check; check stays null after a failed or cancelled run, so
         // nothing partial is saved.

@@ -279,7 +279,6 @@ internal sealed class TextsPage : UserControl
             // Keyed by thread id and holding every loaded message, so the whole conversation is
             // saved no matter which messages are ticked.
             var conversations = new Dictionary<long, IReadOnlyList<TextMessage>> { [thread.Id] = messages.ToArray() };
-            TextsHelperClient.DeleteWindow? window = null;
             var report = await new TextCleanupService().SaveThenDeleteAsync(
                 client, [thread], conversations, delete ? selected : [], dest, delete,
                 null, ct,
@@ -288,7 +287,7 @@ internal sealed class TextsPage : UserControl
                     // SaveThenDeleteAsync calls this callback to enter the helper's delete window,
                     // and the status text assumes saving has already finished.
                     main.Status = "Saved. Switching the phone's messaging app for the delete…";
-                    return window = await client.EnterDeleteWindowAsync(c);
+                    return await client.EnterDeleteWindowAsync(c);
                 });
 
             // Refresh the open conversation from the phone so the pane shows what is there now.

@@ -112,11 +112,11 @@ internal sealed class WhatsAppPage : UserControl
                 Ui.Card(header),
                 Ui.Card(Ui.Stack(
                     backupHeader,
-                    ControlExtensions.WithMarginTop(backupGrid, 12),
+                    backupGrid.WithMarginTop(12),
                     Pad(backupNote, 10))),
                 Ui.Card(Ui.Stack(
                     savedHeader,
-                    ControlExtensions.WithMarginTop(savedGrid, 12),
+                    savedGrid.WithMarginTop(12),
                     Pad(Ui.Note("WhatsApp backups are locked with a key that only WhatsApp holds. To read old messages, reinstall WhatsApp with the same phone number, put the saved backup back in its Databases folder (renamed to the plain msgstore name), and choose Restore when asked. Reclaim keeps the backup safe; it doesn't unlock it."), 12)), 0))
         };
     }
