@@ -14,7 +14,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Reclaim.Core;
 using static Reclaim.Desktop.Views.Ui;

@@ -1,7 +1,6 @@
 /*
  * Runs an action on any value, then returns that value for inline chaining.
  */
-using Avalonia.Controls;
 namespace Reclaim.Desktop.Views;
 
 internal static class FluentExtensions

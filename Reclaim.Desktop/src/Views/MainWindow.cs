@@ -13,13 +13,9 @@ using System.Timers;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using Reclaim.Core;
-using Reclaim.Desktop;
 using Syvalix.Licensing;
 using LicenseException = Syvalix.Licensing.LicenseException;
 

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using Reclaim.Core;
 using System;
 using System.Collections.ObjectModel;

@@ -7,7 +7,6 @@
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using Reclaim.Core;
 
 namespace Reclaim.Desktop.Views;
